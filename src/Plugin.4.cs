@@ -149,6 +149,11 @@ namespace HS2_ZALNEZOSlotCommandServer
                 EnqueueAndWait(ctx, () => ServeList((ChaListDefine.CategoryNo)ParseInt(q["cat"], 350)));
                 return;
             }
+            if (req.HttpMethod == "GET" && path == "/listinfo")
+            {
+                EnqueueAndWait(ctx, () => ServeListInfoDump(q["cat"], q["id"]));
+                return;
+            }
             if (req.HttpMethod == "GET" && path == "/stats")
             {
                 SafeWrite(ctx, 200, Json.Ok(new Dictionary<string, object>

@@ -407,6 +407,8 @@ namespace HS2_ZALNEZOSlotCommandServer
             }
         }
 
+        IEnumerator AutoBgCo() { return new AutoBgCoroutine(0) { Owner = this }; }
+
         struct CommandArgs
         {
             public string[] Items;

@@ -362,6 +362,13 @@ namespace HS2_ZALNEZOSlotCommandServer
                 else Logger.LogWarning("[SlotCmd] zombie 守卫未挂载：FaceBlendShape/OnLateUpdate 反射未找到（守卫失效不会导致崩溃，仅失去保护）");
             }
             catch (Exception ex) { Logger.LogWarning("[SlotCmd] zombie 守卫挂载失败: " + ex.Message); }
+            // 调色面板扩展（ColorPanelPlus）：补丁总是挂上，开关控制扩展控件显示
+            try
+            {
+                ColorPanelPlus.Init(Config.Bind("ColorPanel", "Enabled", true,
+                    "捏人调色面板扩展控件：true=显示滑条数值框切换、HSV/RGB 模式切换与色盘按钮；false=隐藏这些控件"));
+            }
+            catch (Exception ex) { Logger.LogWarning("[SlotCmd] 调色面板扩展挂载失败: " + ex.Message); }
             _bgAuto.SettingChanged += (a, b) => ReapplyBgIfInMaker();
             _bgColor.SettingChanged += (a, b) => ReapplyBgIfInMaker();
             _bgDust.SettingChanged += (a, b) =>

@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace HS2_ZALNEZOSlotCommandServer.Tests
+{
+    /// <summary>The plugin started in the stand-in host, in-process, on its own loopback port set through its config file.</summary>
+    public class HostFixture : IDisposable
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "slotcmd-test-" + Guid.NewGuid().ToString("N"));
+        public readonly int Port;
+        public readonly StandInHost.Host Host;
+        public readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+
+        public HostFixture() : this(false, "") { }
+
+        protected HostFixture(bool studio, string extraConfig)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            Port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            Directory.CreateDirectory(ConfigDir);
+            File.WriteAllText(ConfigFile, "[General]\nPort = " + Port + "\n" + extraConfig);
+            Host = new StandInHost.Host(Root, studio);
+            Host.Start();
+        }
+
+        public string ConfigDir { get { return Path.Combine(Root, "BepInEx", "config"); } }
+        public string ConfigFile { get { return Path.Combine(ConfigDir, "ACGManageraCommand.cfg"); } }
+        public string Url(string path) { return "http://127.0.0.1:" + Port + path; }
+
+        public (int Status, string Body) Get(string path)
+        {
+            var r = Http.GetAsync(Url(path)).Result;
+            return ((int)r.StatusCode, r.Content.ReadAsStringAsync().Result);
+        }
+
+        public byte[] GetBytes(string path, out string contentType)
+        {
+            var r = Http.GetAsync(Url(path)).Result;
+            contentType = r.Content.Headers.ContentType?.MediaType;
+            return r.Content.ReadAsByteArrayAsync().Result;
+        }
+
+        public (int Status, string Body) Post(string path, string body)
+        {
+            var r = Http.PostAsync(Url(path), new StringContent(body, Encoding.UTF8, "text/plain")).Result;
+            return ((int)r.StatusCode, r.Content.ReadAsStringAsync().Result);
+        }
+
+        public JsonElement GetJson(string path)
+        {
+            var r = Get(path);
+            return JsonDocument.Parse(r.Body).RootElement;
+        }
+
+        public void Dispose()
+        {
+            Host.Stop();
+            try { Directory.Delete(Root, true); } catch { }
+        }
+    }
+}
