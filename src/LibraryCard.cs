@@ -24,10 +24,24 @@ namespace HS2_ZALNEZOSlotCommandServer
 
         public static bool IsLibrary(byte[] bytes) { return bytes != null && IndexOf(bytes, TokSltp) >= 0; }
 
+        private static void ProbeKco()
+        {
+            // The assemblies are scanned only once. A type that is loaded later is never seen.
+            if (!_kcoProbed)
+            {
+                _kcoProbed = true;
+                foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
+                {
+                    _kcoCtrlType = asm.GetType("KoiClothesOverlayX.KoiClothesOverlayController");
+                    if (_kcoCtrlType != null) break;
+                }
+            }
+        }
+
         // === KCOX 支持：清空本槽旧遮盖 ===
         internal static void ClearKcoxSlot(ChaControl cha, string id)
         {
-            // Stays a no-op until ApplyTexPluginsRuntime has looked up the controller type once.
+            ProbeKco();
             if (_kcoCtrlType == null) { return; }
             Component ctrl = cha.GetComponent(_kcoCtrlType);
             if (ctrl == null) { return; }
@@ -59,6 +73,7 @@ namespace HS2_ZALNEZOSlotCommandServer
         // sub: { coordinate: { 槽位id(string): [贴图字节或池键, Override, BlendingMode] } }
         internal static int ApplyKcoxRuntime(ChaControl cha, System.Collections.IDictionary sub, System.Collections.IDictionary texPool)
         {
+            ProbeKco();
             if (_kcoCtrlType == null) { Plugin.Log("[SlotCmd] OverlayMods 未安装，KCOX 跳过"); return 0; }
             Component ctrl = cha.GetComponent(_kcoCtrlType);
             if (ctrl == null) { Plugin.Log("[SlotCmd] KCOX 控制器缺失"); return 0; }
@@ -926,19 +941,8 @@ namespace HS2_ZALNEZOSlotCommandServer
             if (dd != null && dd.TryGetValue("pl", out object plo)) pl = plo as List<object>;
             if (pl == null || pl.Count == 0)
             {
-                // The probe below has not run yet, so on the first call this clear has no effect.
                 if (clothesId != null) ClearKcoxSlot(cha, clothesId);
                 return;
-            }
-            // The assemblies are scanned only once. A type that is loaded later is never seen.
-            if (!_kcoProbed)
-            {
-                _kcoProbed = true;
-                foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
-                {
-                    _kcoCtrlType = asm.GetType("KoiClothesOverlayX.KoiClothesOverlayController");
-                    if (_kcoCtrlType != null) break;
-                }
             }
             System.Collections.IDictionary texPool = null;
             string texPath = dd.TryGetValue("tex_path", out object tpo) ? tpo as string : null;
