@@ -250,6 +250,10 @@ namespace HS2_ZALNEZOSlotCommandServer
             {
                 sb.Append(Json.Esc((string)v));
             }
+            else if (t.IsPrimitive)
+            {
+                sb.Append(Convert.ToString(v, inv));
+            }
             else if (v is IList)
             {
                 sb.Append('[');
