@@ -20,6 +20,27 @@ namespace HS2_ZALNEZOSlotCommandServer.Tests
         public readonly StandInHost.Host Host;
         public readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
 
+        static readonly StringBuilder _log = new StringBuilder();
+
+        static HostFixture()
+        {
+            var tee = new LogTee(Console.Out);
+            Console.SetOut(tee);
+        }
+
+        /// <summary>Everything printed to the console (the plugin's log) since the test process started.</summary>
+        public static string Log { get { lock (_log) return _log.ToString(); } }
+
+        sealed class LogTee : TextWriter
+        {
+            readonly TextWriter _inner;
+            public LogTee(TextWriter inner) { _inner = inner; }
+            public override Encoding Encoding { get { return Encoding.UTF8; } }
+            public override void Write(char value) { lock (_log) _log.Append(value); }
+            public override void Write(string value) { lock (_log) _log.Append(value); }
+            public override void WriteLine(string value) { lock (_log) _log.Append(value).Append('\n'); }
+        }
+
         public HostFixture() : this(false, "") { }
 
         protected HostFixture(bool studio, string extraConfig)
@@ -33,6 +54,9 @@ namespace HS2_ZALNEZOSlotCommandServer.Tests
             Host = new StandInHost.Host(Root, studio);
             Host.Start();
         }
+
+        /// <summary>Runs an action on the host's main (frame) thread and waits for it.</summary>
+        public void OnMain(Action a) { UnityEngine.EngineLoop.Invoke(a); }
 
         public string ConfigDir { get { return Path.Combine(Root, "BepInEx", "config"); } }
         public string ConfigFile { get { return Path.Combine(ConfigDir, "ACGManageraCommand.cfg"); } }
