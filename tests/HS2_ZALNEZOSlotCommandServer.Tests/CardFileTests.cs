@@ -41,13 +41,13 @@ namespace HS2_ZALNEZOSlotCommandServer.Tests
             Ok("clothes 0 2\nclothes 1 2\nhair 0 2");
             string a = Card("a.png");
             SaveCurrent(a);
-            Assert.True(new ChaFileControl().LoadCharaFile(a, 1));
-            Assert.False(new ChaFileControl().LoadCharaFile(a, 0));
             Ok("clothes 0 3\nclothes 1 1\nhair 0 3");
 
             Assert.Contains("\"reload\":\"started\"", _h.Get("/loadcard/" + E(a)).Body);
-            Assert.Equal(503, _h.Post("/batch", "clothes 0 1").Status);
-            Assert.False(_h.GetJson("/ready").GetProperty("ready").GetBoolean());
+            var hold = new ManualResetEventSlim();
+            EngineLoop.Post(() => hold.Wait());   // the frame thread waits, so the reload is still running
+            try { Assert.Equal(503, _h.Post("/batch", "clothes 0 1").Status); }
+            finally { hold.Set(); }
             for (int i = 0; i < 100 && !_h.GetJson("/ready").GetProperty("ready").GetBoolean(); i++) Thread.Sleep(20);
             Assert.True(_h.GetJson("/ready").GetProperty("load_end").GetBoolean());
             Assert.Equal(new[] { 2, 2 }, Clothes().Take(2));

@@ -57,6 +57,7 @@ namespace HS2_ZALNEZOSlotCommandServer.Tests
             Assert.False(r.GetProperty("accessory").GetProperty("351").TryGetProperty("1000001", out _));
             Assert.Equal(Export.Rgb(Catalog.Find(303, 2).Colors[0]), Export.Rgb(r.GetProperty("hairitems").GetProperty("hair3").GetProperty("2").GetProperty("acsColors")[0]));
             Assert.True(r.GetProperty("chara").GetProperty("male").TryGetProperty("skin", out _));
+            Assert.Equal(JsonValueKind.Number, r.GetProperty("facefull").GetProperty("female").GetProperty("headId").ValueKind);
             Assert.Equal(2, r.GetProperty("presets").GetProperty("hair_color").EnumerateObject().Count());
             Assert.Equal(before, _h.Get("/chara").Body);
         }
