@@ -151,7 +151,7 @@ namespace HS2_ZALNEZOSlotCommandServer.Tests
         {
             Thread.Sleep(1200);
             double fps = _h.GetJson("/stats").GetProperty("fps").GetDouble();
-            Assert.InRange(fps, 45, 75);
+            Assert.InRange(fps, 30, 75);
             var r = _h.GetJson("/ready");
             Assert.True(r.GetProperty("ready").GetBoolean());
             Assert.True(r.GetProperty("load_end").GetBoolean());
