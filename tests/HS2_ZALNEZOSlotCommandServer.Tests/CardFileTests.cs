@@ -22,12 +22,7 @@ namespace HS2_ZALNEZOSlotCommandServer.Tests
         string Card(string name) => Path.Combine(_dir, name);
         static string E(string path) => Uri.EscapeDataString(path);
 
-        JsonElement[] Batch(string body)
-        {
-            var r = _h.Post("/batch", body);
-            Assert.Equal(200, r.Status);
-            return JsonDocument.Parse(r.Body).RootElement.GetProperty("results").EnumerateArray().ToArray();
-        }
+        JsonElement[] Batch(string body) => _h.Batch(body);
 
         void Ok(string body) { foreach (var r in Batch(body)) Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString()); }
 

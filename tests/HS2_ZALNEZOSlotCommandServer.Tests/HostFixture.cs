@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -79,6 +80,14 @@ namespace HS2_ZALNEZOSlotCommandServer.Tests
         {
             var r = Http.PostAsync(Url(path), new StringContent(body, Encoding.UTF8, "text/plain")).Result;
             return ((int)r.StatusCode, r.Content.ReadAsStringAsync().Result);
+        }
+
+        /// <summary>POST /batch and the per-line results.</summary>
+        public JsonElement[] Batch(string body)
+        {
+            var r = Post("/batch", body);
+            Assert.Equal(200, r.Status);
+            return JsonDocument.Parse(r.Body).RootElement.GetProperty("results").EnumerateArray().ToArray();
         }
 
         public JsonElement GetJson(string path)

@@ -15,12 +15,7 @@ namespace HS2_ZALNEZOSlotCommandServer.Tests
 
         ChaControl Cha => _h.Host.Characters[0];
 
-        JsonElement[] Batch(string body)
-        {
-            var r = _h.Post("/batch", body);
-            Assert.Equal(200, r.Status);
-            return JsonDocument.Parse(r.Body).RootElement.GetProperty("results").EnumerateArray().ToArray();
-        }
+        JsonElement[] Batch(string body) => _h.Batch(body);
 
         static JsonElement Slot(JsonElement chara, string list, string key, int v) =>
             chara.GetProperty(list).EnumerateArray().First(e => e.GetProperty(key).GetInt32() == v);
