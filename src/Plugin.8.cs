@@ -307,6 +307,7 @@ namespace HS2_ZALNEZOSlotCommandServer
                     AppendIndex(index, it, colors, null);
                     if (n % 25 == 0) { job.Total = n; job.Finished = okC; yield return null; }
                 }
+                job.Total = n; job.Finished = okC;
 
                 // 去掉末项的 ",\n"
                 if (index.Length > 2) index.Length -= 2;

@@ -165,6 +165,9 @@ namespace HS2_ZALNEZOSlotCommandServer.Tests
             Assert.False(native.TryGetProperty("240_1000001", out _));
             Assert.False(native.TryGetProperty("351_1000001", out _));
             Assert.Equal(all.EnumerateObject().Count() - Catalog.Rows.Count(r => r.Guid != null), native.EnumerateObject().Count());
+
+            var mods = RunExport("mods");
+            Assert.Equal(mods.EnumerateObject().Count(e => e.Value.TryGetProperty("colors", out _)), H.GetJson("/exportthumbs/poll").GetProperty("finished").GetInt32());
         }
 
         [Fact]
