@@ -162,7 +162,7 @@ namespace HS2_ZALNEZOSlotCommandServer
                     sb.Append('{');
                     sb.Append("\"name\":").Append(Json.Esc(cm.name));
                     sb.Append(",\"enabled\":").Append(cm.enabled ? "true" : "false");
-                    sb.Append(",\"depth\":").Append(cm.depth.ToString("0.##"));
+                    sb.Append(",\"depth\":").Append(cm.depth.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
                     sb.Append(",\"clearFlags\":").Append(Json.Esc(cm.clearFlags.ToString()));
                     sb.Append(",\"bgColor\":\"").Append(ColorHex(cm.backgroundColor)).Append('"');
                     sb.Append(",\"cullingMask\":").Append(cm.cullingMask);
@@ -179,7 +179,7 @@ namespace HS2_ZALNEZOSlotCommandServer
                     sb.Append('}');
                 }
                 else sb.Append("null");
-                sb.Append(",\"ambient\":{\"color\":\"").Append(ColorHex(RenderSettings.ambientLight)).Append("\",\"intensity\":").Append(RenderSettings.ambientIntensity.ToString("0.###")).Append(",\"mode\":").Append(Json.Esc(RenderSettings.ambientMode.ToString())).Append('}');
+                sb.Append(",\"ambient\":{\"color\":\"").Append(ColorHex(RenderSettings.ambientLight)).Append("\",\"intensity\":").Append(RenderSettings.ambientIntensity.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)).Append(",\"mode\":").Append(Json.Esc(RenderSettings.ambientMode.ToString())).Append('}');
 
                 var cb = FindObjectOfType<CustomBase>();
                 if (cb != null && cb.customCtrl != null)
@@ -437,6 +437,8 @@ namespace HS2_ZALNEZOSlotCommandServer
         }
 
 
+        static readonly Dictionary<string, GameObject> _dustObjs = new Dictionary<string, GameObject>();
+
         // 尘埃开关：按 _bgDustState 开/关背景特效层(o_ai_mi_createBG00_efect)与背景尘埃粒子
         static void ApplyDustPolicy()
         {
@@ -447,8 +449,9 @@ namespace HS2_ZALNEZOSlotCommandServer
                 try
                 {
                     var go = GameObject.Find(nm);
-                    // GameObject.Find only returns active objects, so an object already switched
-                    // off is skipped here and cannot be switched back on by this loop.
+                    // GameObject.Find only returns active objects, so an object this loop switched
+                    // off is taken from _dustObjs to switch it back on; a destroyed one reads null.
+                    if (go != null) _dustObjs[nm] = go; else _dustObjs.TryGetValue(nm, out go);
                     if (go == null) continue;
                     // SetActive is called and counted only when the state differs, so the log
                     // appears only when something actually changed.

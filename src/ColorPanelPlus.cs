@@ -468,13 +468,14 @@ public static class ColorPanelPlus
         return null;
     }
 
-    private static readonly Dictionary<int, Color> _baseBySlot = new Dictionary<int, Color>();
+    private static readonly Dictionary<string, Color> _baseBySlot = new Dictionary<string, Color>();
     private static string _baseLogSlot = null;
     public static Color BaseTexSmart(ChaControl cha, int slot)
     {
-        // The result is cached per slot for the process lifetime and the cache is never cleared
-        // here, so a later texture change on the same slot keeps the first sampled base.
-        if (_baseBySlot.TryGetValue(slot, out var cached)) return cached;
+        // The result is cached per character, slot and item for the process lifetime, so a new
+        // item in the slot or another character is sampled afresh.
+        string baseKey = cha.GetInstanceID() + ":" + slot + ":" + cha.nowCoordinate.clothes.parts[slot].id;
+        if (_baseBySlot.TryGetValue(baseKey, out var cached)) return cached;
         Color best = Color.white; int bestIdx = -1;
         for (int set = 0; set < 3; set++)
         {
@@ -498,7 +499,7 @@ public static class ColorPanelPlus
         // white when that is also missing.
         if (bestIdx < 0)
             best = SampleTexAvg(BaseTexOf(cha, slot));
-        _baseBySlot[slot] = best;
+        _baseBySlot[baseKey] = best;
         // Logs only when the slot/set pair differs from the last logged one, to avoid repeating
         // the same line.
         string key = slot + ":" + bestIdx;
@@ -848,9 +849,14 @@ public static class ColorPanelPlus
                 Plugin.Log(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                     "[CPP] 布局实测 SliderAll L={0:0.0} B={1:0.0} R={2:0.0} T={3:0.0}", saL, saB, saR, saT));
 
-                // Without a colour mode row, or after it has already been moved, its top is taken
-                // as SliderAll's bottom.
+                // Without a colour mode row its top is taken as SliderAll's bottom; a row already
+                // moved on an earlier opening is measured where it stands.
                 float cmL = saL, cmB = saB, cmR = saR, cmT = saB;           // 未让位时 ColorMode 与 SliderAll 同 Y
+                if (colorModeRt != null && _shiftApplied)
+                {
+                    var cmS = new Vector3[4]; colorModeRt.GetWorldCorners(cmS);
+                    cmL = cmS[0].x; cmB = cmS[0].y; cmR = cmS[2].x; cmT = cmS[2].y;
+                }
                 if (colorModeRt != null && !_shiftApplied)
                 {
                     var cm0 = new Vector3[4]; colorModeRt.GetWorldCorners(cm0);

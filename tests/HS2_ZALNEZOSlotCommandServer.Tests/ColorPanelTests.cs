@@ -43,6 +43,19 @@ namespace HS2_ZALNEZOSlotCommandServer.Tests
             Assert.Equal(-20f, Find<RectTransform>("SliderAll/Slider01").offsetMin.x);
             Assert.Equal("picker closed", _h.Host.Command("close"));
             Assert.False(Active("CPP_信息带") || Active("CPP_贴图颜色") || Active("CPP_Updater"));
+
+            // opened again after the mode row has moved, the label still takes that row's height, 2 off each edge
+            float[] Y(string path) { var c = new Vector3[4]; _h.OnMain(() => GameObject.Find(path).GetComponent<RectTransform>().GetWorldCorners(c)); return new[] { c[0].y, c[1].y }; }
+            for (int k = 0; k < 2; k++)
+            {
+                int placed = HostFixture.Log.Split("[CPP] 行坐标落定").Length;
+                _h.Host.Command("picker 0 0");
+                for (int i = 0; i < 40 && HostFixture.Log.Split("[CPP] 行坐标落定").Length == placed; i++) Thread.Sleep(50);
+                if (k == 0) _h.Host.Command("close");
+            }
+            float[] lab = Y("CPP_贴图颜色"), mode = Y("menuSlider/ColorMode");
+            _h.Host.Command("close");
+            Assert.Equal(mode[1] - mode[0] - 4f, lab[1] - lab[0], 3);
         }
 
         [Fact]

@@ -63,6 +63,15 @@ namespace HS2_ZALNEZOSlotCommandServer.Tests
             Assert.Contains("BgDust = false", File.ReadAllText(_h.ConfigFile));
             Assert.Equal(400, _h.Get("/bgdust?on=yes").Status);
             Assert.Equal(400, _h.Get("/bgdust").Status);
+
+            // dust switched off by a background change comes back when turned on and the background is set again
+            bool Dust() { bool d = false; _h.OnMain(() => d = GameObject.Find("e_ai_ef_BGdust00_white") != null); return d; }
+            _h.GetJson("/scenecolor?bg=1,2,3");
+            Assert.False(Dust());
+            _h.Get("/bgdust?on=1");
+            _h.GetJson("/scenecolor?bg=1,2,3");
+            Assert.True(Dust());
+            _h.Get("/bgdust?on=0");
         }
 
         [Fact]
@@ -130,6 +139,17 @@ namespace HS2_ZALNEZOSlotCommandServer.Tests
             col = _h.GetJson("/setclothcolor?slot=1&ci=0&hex=336699&mode=final").GetProperty("color");
             Assert.Equal("#204000", col.GetProperty("written").GetString());
             Assert.Equal("#336699", col.GetProperty("expected").GetString());
+            // another item in the slot, whose texture is darker, is sampled afresh
+            _h.Batch("clothes 1 " + (Cha.nowCoordinate.clothes.parts[1].id == 1 ? 2 : 1));
+            _h.OnMain(() =>
+            {
+                var dark = new Texture2D(4, 4);
+                dark.SetPixels(new Color[16]);
+                dark.Apply();
+                for (int s = 0; s < 3; s++) typeof(CustomTextureCreate).GetField("texMain", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(Cha.ctCreateClothes[1, s], dark);
+            });
+            col = _h.GetJson("/setclothcolor?slot=1&ci=0&hex=336699&mode=final").GetProperty("color");
+            Assert.NotEqual("#204000", col.GetProperty("written").GetString());
 
             var r = _h.GetJson("/setclothcolor?slot=0&ci=1&g=0.25&gloss=0.7&hide0=1");
             Assert.True(r.GetProperty("colorRefreshed").GetBoolean());
