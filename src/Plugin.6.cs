@@ -280,10 +280,11 @@ namespace HS2_ZALNEZOSlotCommandServer
                     // 等待饰品载入，最多 90 帧
                     int w = 0;
                     // Waits at most 90 frames for the component. If it is still null after that,
-                    // the field reads below throw and end the whole export in the finally block.
+                    // the item is recorded as failed and the export goes on with the next one.
                     while (cha.cmpAccessory[0] == null && w++ < 90)
                         yield return null;
                     var cmp = cha.cmpAccessory[0];
+                    if (cmp == null) { failed.Add(cat + "/" + kv.Key); job.Finished += 1; continue; }
                     if (!first) sb.Append(',');
                     first = false;
                     sb.Append(Json.Esc(Convert.ToString(kv.Key))).Append(":{");

@@ -71,6 +71,22 @@ namespace HS2_ZALNEZOSlotCommandServer.Tests
             Assert.Equal(Export.Rgb(Catalog.Find(240, 1000001).Colors[0]),
                 Export.Rgb(r.GetProperty("clothes").GetProperty("0").GetProperty("1000001").GetProperty("0").GetProperty("baseColor")));
             Assert.True(r.GetProperty("accessory").GetProperty("351").TryGetProperty("1000001", out _));
+
+            // an accessory whose asset pack is missing is one failure; the rest is still exported
+            var star = Catalog.Find(351, 1000001);
+            string ab = star.MainAB;
+            star.MainAB = null;
+            try
+            {
+                _h.GetJson("/exportdefaults?scope=all");
+                var s = Export.WaitFinished(_h);
+                Assert.Equal(s.GetProperty("total").GetInt32(), s.GetProperty("done").GetInt32());
+                r = JsonDocument.Parse(_h.Get("/exportdefaults/result").Body).RootElement;
+            }
+            finally { star.MainAB = ab; }
+            Assert.Equal("[\"351/1000001\"]", r.GetProperty("failed").GetRawText());
+            Assert.False(r.GetProperty("accessory").GetProperty("351").TryGetProperty("1000001", out _));
+            Assert.True(r.GetProperty("accessory").GetProperty("363").TryGetProperty("2", out _));
         }
     }
 
