@@ -625,13 +625,17 @@ namespace HS2_ZALNEZOSlotCommandServer
                 // rewrapped under "0" regardless of which group it came from.
                 Hashtable table = new Hashtable { ["0"] = chosen };
                 Log("[SlotCmd] WearSetKcox groups=" + groups.Count + " slots=" + chosen.Count + " wait=1000ms");
-                // Blocks this thread for one second before applying overlays, after the clothes
-                // and accessories above have been changed; shortening it changes when the overlays
-                // land relative to those changes.
-                Thread.Sleep(1000);
-                int applied = LibraryCard.ApplyKcoxRuntime(cha, table, null);
-                Log("[SlotCmd] WearSetKcox applied=" + applied + "/" + chosen.Count);
-                return applied;
+                // Waits one second of frames before applying overlays, after the clothes and
+                // accessories above have been changed, so those changes settle first without
+                // holding the main thread; the result counts the overlay slots that were carried.
+                IEnumerator ApplyLater()
+                {
+                    yield return new WaitForSecondsRealtime(1f);
+                    int applied = LibraryCard.ApplyKcoxRuntime(cha, table, null);
+                    Log("[SlotCmd] WearSetKcox applied=" + applied + "/" + chosen.Count);
+                }
+                StartCoroutine(ApplyLater());
+                return chosen.Count;
             }
             catch (Exception ex)
             {

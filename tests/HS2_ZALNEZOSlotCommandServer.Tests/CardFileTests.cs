@@ -110,9 +110,13 @@ namespace HS2_ZALNEZOSlotCommandServer.Tests
             Ok("clothes 0 3");
             var r = Batch("wearset " + kcox)[0];
             Assert.Contains("KCOX覆盖层 1", r.GetProperty("result").GetString());
+            // the overlays land a second later, while frames run on
+            var ctrl = Cha.GetComponent<KoiClothesOverlayController>();
+            bool Landed() { bool l = false; _h.OnMain(() => l = ctrl.GetOverlayTex("ct_clothesTop", false)?.TextureBytes?.SequenceEqual(png) == true); return l; }
+            Assert.False(Landed());
+            for (int i = 0; i < 60 && !Landed(); i++) Thread.Sleep(50);
             _h.OnMain(() =>
             {
-                var ctrl = Cha.GetComponent<KoiClothesOverlayController>();
                 var ov = ctrl.GetOverlayTex("ct_clothesTop", false);
                 Assert.Equal(png, ov.TextureBytes);
                 Assert.True(ov.Override);
