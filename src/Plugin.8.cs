@@ -208,7 +208,7 @@ namespace HS2_ZALNEZOSlotCommandServer
             // 255.
             sb.Append("{\"r\":").Append((int)(c.r * 255f)).Append(",\"g\":").Append((int)(c.g * 255f))
               .Append(",\"b\":").Append((int)(c.b * 255f)).Append(",\"a\":").Append((int)(c.a * 255f))
-              .Append(",\"gloss\":").Append(gloss.ToString("0.###")).Append(",\"metallic\":").Append(metallic.ToString("0.###")).Append("}");
+              .Append(",\"gloss\":").Append(gloss.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)).Append(",\"metallic\":").Append(metallic.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)).Append("}");
         }
 
         // 插件零写盘（/exportthumbs fetch 路径）——只跑 index+colors+response；脚本端转给 /thumbsfetch 逐条拉图

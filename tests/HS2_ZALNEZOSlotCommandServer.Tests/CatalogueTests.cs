@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -168,6 +169,15 @@ namespace HS2_ZALNEZOSlotCommandServer.Tests
 
             var mods = RunExport("mods");
             Assert.Equal(mods.EnumerateObject().Count(e => e.Value.TryGetProperty("colors", out _)), H.GetJson("/exportthumbs/poll").GetProperty("finished").GetInt32());
+
+            // a game locale with a decimal comma still writes JSON numbers
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            CultureInfo was = null;
+            H.OnMain(() => { was = CultureInfo.CurrentCulture; CultureInfo.CurrentCulture = comma; });
+            try { mods = RunExport("mods"); }
+            finally { H.OnMain(() => CultureInfo.CurrentCulture = was); }
+            Assert.Equal(0.5, mods.GetProperty("240_1000001").GetProperty("colors")[0].GetProperty("gloss").GetDouble());
         }
 
         [Fact]
