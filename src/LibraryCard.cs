@@ -326,7 +326,7 @@ namespace HS2_ZALNEZOSlotCommandServer
             {
                 Dictionary<string, object> env = ReadPayload(File.ReadAllBytes(path));
                 // Any read or parse failure reports "not a hair part" and leaves part at -1.
-                if (env["t"] as string == "hair_part") { part = Convert.ToInt32(env["index"]); return true; }
+                if (env["t"] as string == "hair_part") { part = Convert.ToInt32(((Dictionary<string, object>)DecEnvelope(env["d"]))["index"]); return true; }
             }
             catch { }
             return false;
@@ -341,8 +341,9 @@ namespace HS2_ZALNEZOSlotCommandServer
             {
                 Dictionary<string, object> env = ReadPayload(File.ReadAllBytes(path));
                 string t = env["t"] as string;
-                // If the card cannot be read, the accessory panels are refreshed.
-                accessory = !(t == "hair" || t == "hair_part");
+                // Accessory cards refresh the accessory panels, as their apply does; if the card
+                // cannot be read, the accessory panels are refreshed.
+                accessory = t == "accessory" || t == "accessory_ext" || t == "accessory_set";
             }
             catch { accessory = true; }
             RefreshUiPanels(cb, accessory);
@@ -1070,9 +1071,9 @@ namespace HS2_ZALNEZOSlotCommandServer
             {
                 byte[] raw = poolBytes(tid);
                 if (raw == null || raw.Length < 8) return null;
-                // Cached textures are keyed by texture id plus byte length, not by content. Two
-                // different images with the same id and the same size share one entry.
-                string cacheKey = tid + ":" + raw.Length;
+                // Cached textures are keyed by texture id, byte length and a hash of the bytes, so
+                // two different images with the same id and size get their own entries.
+                string cacheKey = tid + ":" + raw.Length + ":" + Convert.ToBase64String(System.Security.Cryptography.SHA256.Create().ComputeHash(raw));
                 Texture2D cached;
                 if (_meTexCache.TryGetValue(cacheKey, out cached) && cached != null) return cached;
                 // The 2x2 size is a placeholder. LoadImage resizes the texture to the image's real

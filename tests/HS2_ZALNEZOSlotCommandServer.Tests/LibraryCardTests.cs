@@ -224,6 +224,11 @@ namespace HS2_ZALNEZOSlotCommandServer.Tests
             Assert.EndsWith("|", r.GetProperty("png").GetString());
             Assert.Equal(40, r.GetProperty("cam").GetProperty("fov").GetDouble());
             Assert.Equal(404, _h.Get("/renderpoll/nosuchjob").Status);
+
+            // a hair part card is shown alone: the other parts but the front hair are emptied
+            _h.Post("/batch", "hair 0 1\nhair 1 1\nhair 2 1");
+            Render("/renderstart/" + Uri.EscapeDataString(Card("rback.png", "hair_part", M("index", 3, "part", M("id", 2)))) + "/64/64/50/50/" + Uri.EscapeDataString("整身"));
+            Assert.Equal(new[] { 1, 0, 0, 2 }, Main(() => Cha.chaFile.custom.hair.parts.Select(p => p.id).ToArray()));
         }
 
         [Fact]
