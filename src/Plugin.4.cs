@@ -202,8 +202,8 @@ namespace HS2_ZALNEZOSlotCommandServer
                 int fc = (sp.Length - e) + 5; // 实际剥掉的尾段数 = 可选段数 + 5 固定段
                 string cat = Uri.UnescapeDataString(sp[e - 1]);
                 float cx = 50f, cy = 50f;
-                float.TryParse(sp[sp.Length - fc + 3], NumberStyles.Float, CultureInfo.InvariantCulture, out cy);
-                float.TryParse(sp[sp.Length - fc + 2], NumberStyles.Float, CultureInfo.InvariantCulture, out cx);
+                if (!float.TryParse(sp[sp.Length - fc + 3], NumberStyles.Float, CultureInfo.InvariantCulture, out cy)) cy = 50f;
+                if (!float.TryParse(sp[sp.Length - fc + 2], NumberStyles.Float, CultureInfo.InvariantCulture, out cx)) cx = 50f;
                 int rh = ParseInt(sp[sp.Length - fc + 1], 768);
                 int rw = ParseInt(sp[sp.Length - fc], 512);
                 // 最后 fc 段固定是 rw/rh/cx/cy/分类（及可选段），前面都是路径
@@ -274,6 +274,7 @@ namespace HS2_ZALNEZOSlotCommandServer
                 {
                     ChaControl cha = GetTarget(0);
                     Log("[SlotCmd] /loadcard target=" + (cha != null && cha.fileParam != null ? cha.fileParam.fullname : "null"));
+                    if (cha == null) return Json.Err("角色未找到");
                     _reloadOldHeadId = (cha.objHead != null) ? cha.objHead.GetInstanceID() : -1;
                     InvokeChaFile(cha.chaFile, "LoadFile", new object[] { lpath });
                     _reloadBusy = true; _reloadSw.Reset(); _reloadSw.Start();

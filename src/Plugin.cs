@@ -290,9 +290,10 @@ namespace HS2_ZALNEZOSlotCommandServer
             var gi = AnimDb.FindGroup(group);
             if (gi == null) { Log("[SlotCmd][Anim] /play: unknown group '" + group + "'"); return Json.Err("unknown group '" + group + "'"); }
             CharaAnimState st = GetAnimState(chara);
-            // Loading a new group restarts the index at 0. Staying in the same group keeps the
-            // loaded controller and the stored index.
-            bool groupChanged = st.Group != gi.Name; if (groupChanged) { cha.LoadAnimation(gi.Bundle, gi.Asset, gi.Manifest); st.Index = 0; }
+            // Loading a new group restarts the index at 0; a request with neither a name nor a
+            // valid index loads nothing. Staying in the same group keeps the loaded controller and
+            // the stored index.
+            bool groupChanged = st.Group != gi.Name; if (groupChanged && (anim != null || index >= 0 && index < gi.Anims.Count)) { cha.LoadAnimation(gi.Bundle, gi.Asset, gi.Manifest); st.Index = 0; }
             // An explicit anim name wins over index. The index is only used when no name is given
             // and it falls inside the group's anim list.
             if (anim == null && index >= 0 && index < gi.Anims.Count) { st.Index = index; anim = gi.Anims[index]; }
@@ -320,8 +321,8 @@ namespace HS2_ZALNEZOSlotCommandServer
             // With a single anim in the group, any delta lands on the same index, so the request
             // reports unchanged instead of replaying.
             if (ni == st.Index && st.Anim != null) return Json.Ok(new Dictionary<string, object> { { "ok", true }, { "msg", "unchanged" } });
-            st.Group = gi.Name; st.Index = ni; st.Anim = gi.Anims[ni]; _animStates[chara] = st; _lastChara = chara;
             if (cha.animBody == null) return Json.Err("animBody not ready");
+            st.Group = gi.Name; st.Index = ni; st.Anim = gi.Anims[ni]; _animStates[chara] = st; _lastChara = chara;
             cha.AnimPlay(st.Anim);
             return Json.Ok(new Dictionary<string, object> { { "ok", true }, { "msg", "played" } });
         }

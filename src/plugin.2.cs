@@ -482,7 +482,7 @@ namespace HS2_ZALNEZOSlotCommandServer
             }
             if (Time.unscaledTime >= _renderGcNext)
             {
-                _renderGcNext = Time.unscaledTime + CamFov;
+                _renderGcNext = Time.unscaledTime + 30f;
                 foreach (KeyValuePair<string, RenderJob> kv in _renders)
                 {
                     double ageMin = kv.Value.Age.Elapsed.TotalMinutes;
