@@ -1073,7 +1073,7 @@ namespace HS2_ZALNEZOSlotCommandServer
                 if (raw == null || raw.Length < 8) return null;
                 // Cached textures are keyed by texture id, byte length and a hash of the bytes, so
                 // two different images with the same id and size get their own entries.
-                string cacheKey = tid + ":" + raw.Length + ":" + Convert.ToBase64String(System.Security.Cryptography.SHA256.Create().ComputeHash(raw));
+                string cacheKey = tid + ":" + raw.Length + ":" + Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(raw));
                 Texture2D cached;
                 if (_meTexCache.TryGetValue(cacheKey, out cached) && cached != null) return cached;
                 // The 2x2 size is a placeholder. LoadImage resizes the texture to the image's real
