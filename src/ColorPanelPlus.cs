@@ -51,7 +51,7 @@ public static class ColorPanelPlus
     // ---------- 基础 UI 修改 ----------
 
     //要修改UI的对象
-    private static readonly List<Transform> sliderTranforms = new List<Transform>();
+    private static readonly List<Transform> sliderTransforms = new List<Transform>();
     private static readonly List<GameObject> sliderToggleObjects = new List<GameObject>();
     private static readonly List<GameObject> targetObjects = new List<GameObject>();
     private static GameObject sliderMode;
@@ -84,14 +84,14 @@ public static class ColorPanelPlus
                 return;
             }
 
-            sliderTranforms.Clear();
+            sliderTransforms.Clear();
             sliderToggleObjects.Clear();
             targetObjects.Clear();
             _shiftApplied = false;
 
             // Assumes at least four children under SliderAll; the first four are the slider rows.
             for (int i = 0; i < 4; i++)
-                sliderTranforms.Add(sliderAllObj.transform.GetChild(i).transform);
+                sliderTransforms.Add(sliderAllObj.transform.GetChild(i));
 
             // 数字框（颜色识别用）
             _numBoxes = new GameObject[3];
@@ -99,11 +99,11 @@ public static class ColorPanelPlus
                 _numBoxes[i] = sliderAllObj.transform.GetChild(i).GetChild(2).gameObject;
 
             //修改Slider
-            foreach (Transform item in sliderTranforms)
+            foreach (Transform item in sliderTransforms)
             {
                 // Widening each slider 20 units to the left makes room for the number box toggles.
                 item.GetComponent<RectTransform>().offsetMin = new Vector2(item.GetComponent<RectTransform>().offsetMin.x - 20, item.GetComponent<RectTransform>().offsetMin.y);
-                sliderToggleObjects.Add(item.transform.GetChild(2).gameObject);
+                sliderToggleObjects.Add(item.GetChild(2).gameObject);
             }
 
             //修改Toggle
@@ -130,19 +130,19 @@ public static class ColorPanelPlus
             }
 
             //修改显示切换模式
-            RectTransform ART = sliderAllObj.GetComponent<RectTransform>();
-            RectTransform BRT = sliderMode.GetComponent<RectTransform>();
+            RectTransform sliderAllRt = sliderAllObj.GetComponent<RectTransform>();
+            RectTransform sliderModeRt = sliderMode.GetComponent<RectTransform>();
 
-            BRT.offsetMax = new Vector2(BRT.offsetMax.x, ART.offsetMax.y - 140);
+            sliderModeRt.offsetMax = new Vector2(sliderModeRt.offsetMax.x, sliderAllRt.offsetMax.y - 140);
             // The extra 1-unit nudge on the mode toggles only applies when the row did not land at
             // -160.
-            if (BRT.offsetMax.y != -160)
+            if (sliderModeRt.offsetMax.y != -160)
             {
-                RectTransform B1RT = sliderMode.transform.GetChild(0).GetComponent<RectTransform>();
-                RectTransform B2RT = sliderMode.transform.GetChild(1).GetComponent<RectTransform>();
+                RectTransform modeChild0Rt = sliderMode.transform.GetChild(0).GetComponent<RectTransform>();
+                RectTransform modeChild1Rt = sliderMode.transform.GetChild(1).GetComponent<RectTransform>();
 
-                B1RT.offsetMin = new Vector2(B1RT.offsetMin.x, B1RT.offsetMin.y - 1);
-                B2RT.offsetMin = new Vector2(B2RT.offsetMin.x, B2RT.offsetMin.y - 1);
+                modeChild0Rt.offsetMin = new Vector2(modeChild0Rt.offsetMin.x, modeChild0Rt.offsetMin.y - 1);
+                modeChild1Rt.offsetMin = new Vector2(modeChild1Rt.offsetMin.x, modeChild1Rt.offsetMin.y - 1);
             }
 
             //根据设置更新状态
@@ -151,13 +151,13 @@ public static class ColorPanelPlus
             //注册 HSV/RGB 切换监听
             if (_toggleHSV == null)
             {
-                _toggleHSV = sliderMode.transform.GetChild(1).transform.GetChild(0).GetComponent<Toggle>();
+                _toggleHSV = sliderMode.transform.GetChild(1).GetChild(0).GetComponent<Toggle>();
                 _toggleHSV.onValueChanged.AddListener(ToggleHSVValueChanged);
             }
 
             if (_toggleRGB == null)
             {
-                _toggleRGB = sliderMode.transform.GetChild(1).transform.GetChild(1).GetComponent<Toggle>();
+                _toggleRGB = sliderMode.transform.GetChild(1).GetChild(1).GetComponent<Toggle>();
                 _toggleRGB.onValueChanged.AddListener(ToggleRGBValueChanged);
             }
 
@@ -332,11 +332,11 @@ public static class ColorPanelPlus
                     // the sliders expect.
                     if (hsv)
                     {
-                        Color.RGBToHSV(c, out float ch, out float csq, out float cv);
+                        Color.RGBToHSV(c, out float ch, out float cs, out float cv);
                         switch (i)
                         {
                             case 0: field.text = Mathf.RoundToInt(ch * 360f).ToString(); break;
-                            case 1: field.text = Mathf.RoundToInt(csq * 100f).ToString(); break;
+                            case 1: field.text = Mathf.RoundToInt(cs * 100f).ToString(); break;
                             default: field.text = Mathf.RoundToInt(cv * 100f).ToString(); break;
                         }
                     }
@@ -393,14 +393,14 @@ public static class ColorPanelPlus
         // Each channel is inverted on its own against the texture average; results above 1 or
         // below 0 mean the target cannot be reached with that base.
         float rr = InverseBlendChannel(target.r, baseAvg.r), rg = InverseBlendChannel(target.g, baseAvg.g), rb = InverseBlendChannel(target.b, baseAvg.b);
-        var oldV = new Color(Mathf.Clamp01(rr), Mathf.Clamp01(rg), Mathf.Clamp01(rb), target.a);
+        var clamped = new Color(Mathf.Clamp01(rr), Mathf.Clamp01(rg), Mathf.Clamp01(rb), target.a);
         // Only logs when clamping moved a channel by more than 0.001, so in-range results stay
         // silent; the clamped colour is still returned and applied.
-        if (Mathf.Abs(oldV.r - rr) > 0.001f || Mathf.Abs(oldV.g - rg) > 0.001f || Mathf.Abs(oldV.b - rb) > 0.001f)
+        if (Mathf.Abs(clamped.r - rr) > 0.001f || Mathf.Abs(clamped.g - rg) > 0.001f || Mathf.Abs(clamped.b - rb) > 0.001f)
             Plugin.Log(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                 "[CPP] 反算越界被截断: 目标{0} 底色{1} → ({2:0.00},{3:0.00},{4:0.00}) → {5}（底色图可能取错，或目标超出可表示范围）",
-                ToHex(target), ToHex(baseAvg), rr, rg, rb, ToHex(oldV)));
-        return oldV;
+                ToHex(target), ToHex(baseAvg), rr, rg, rb, ToHex(clamped)));
+        return clamped;
     }
 
     public static Color SampleTexAvg(Material m)
@@ -706,13 +706,13 @@ public static class ColorPanelPlus
     {
         if (row == null || parentRt == null) return;
         var rt = row.GetComponent<RectTransform>();
-        var tl = parentRt.InverseTransformPoint(new Vector3(leftW, bottomW, parentRt.position.z));
-        var br = parentRt.InverseTransformPoint(new Vector3(rightW, topW, parentRt.position.z));
+        var bl = parentRt.InverseTransformPoint(new Vector3(leftW, bottomW, parentRt.position.z));
+        var tr = parentRt.InverseTransformPoint(new Vector3(rightW, topW, parentRt.position.z));
         rt.anchorMin = rt.anchorMax = new Vector2(0f, 0f);
         rt.pivot = new Vector2(0f, 0f);
         // Min/max handle parents whose local axes are flipped relative to world.
-        rt.offsetMin = new Vector2(Mathf.Min(tl.x, br.x), Mathf.Min(tl.y, br.y));
-        rt.offsetMax = new Vector2(Mathf.Max(tl.x, br.x), Mathf.Max(tl.y, br.y));
+        rt.offsetMin = new Vector2(Mathf.Min(bl.x, tr.x), Mathf.Min(bl.y, tr.y));
+        rt.offsetMax = new Vector2(Mathf.Max(bl.x, tr.x), Mathf.Max(bl.y, tr.y));
         row.transform.SetAsLastSibling();
     }
 
@@ -720,12 +720,12 @@ public static class ColorPanelPlus
     {
         if (_labTxtGo == null || parentRt == null) return;
         var rt = _labTxtGo.GetComponent<RectTransform>();
-        var tl = parentRt.InverseTransformPoint(new Vector3(leftW, bottomW, parentRt.position.z));
-        var br = parentRt.InverseTransformPoint(new Vector3(rightW, topW, parentRt.position.z));
+        var bl = parentRt.InverseTransformPoint(new Vector3(leftW, bottomW, parentRt.position.z));
+        var tr = parentRt.InverseTransformPoint(new Vector3(rightW, topW, parentRt.position.z));
         rt.anchorMin = rt.anchorMax = new Vector2(0f, 0f);
         rt.pivot = new Vector2(0f, 0f);
-        rt.offsetMin = new Vector2(tl.x, tl.y);
-        rt.offsetMax = new Vector2(br.x, br.y);
+        rt.offsetMin = new Vector2(bl.x, bl.y);
+        rt.offsetMax = new Vector2(tr.x, tr.y);
         _labTxtGo.transform.SetAsLastSibling();
     }
 
@@ -768,10 +768,10 @@ public static class ColorPanelPlus
                             var orig = (Action<Color>)cbf.GetValue(__instance);
                             // The hook records every picker output with the time, then forwards to
                             // the original callback, which may be null.
-                            Action<Color> hook = T =>
+                            Action<Color> hook = picked =>
                             {
-                                _lastPickedColor = T; _hasPicked = true; _lastPickedTime = Time.time;
-                                if (orig != null) orig(T);
+                                _lastPickedColor = picked; _hasPicked = true; _lastPickedTime = Time.time;
+                                if (orig != null) orig(picked);
                             };
                             cbf.SetValue(__instance, hook);
                             _recordHooks[__instance] = hook;

@@ -140,12 +140,12 @@ namespace HS2_ZALNEZOSlotCommandServer
             string type = env["t"] as string ?? "";
             object data = DecEnvelope(env["d"]);
             string dguid = null;
-            Dictionary<string, object> dd0 = data as Dictionary<string, object>;
+            Dictionary<string, object> dataMap = data as Dictionary<string, object>;
             object pv;
             // Set cards have no top-level "part", so the guid is taken from the data map itself
             // and may stay null.
-            if (dd0 != null && dd0.TryGetValue("part", out pv) && (pv as Dictionary<string, object>) != null) dguid = GuidOf((Dictionary<string, object>)pv); // 套装卡无顶层 part → 返回 null，不 throw
-            else if (data as Dictionary<string, object> != null) dguid = GuidOf((Dictionary<string, object>)data);
+            if (dataMap != null && dataMap.TryGetValue("part", out pv) && pv is Dictionary<string, object> partMap) dguid = GuidOf(partMap); // 套装卡无顶层 part → 返回 null，不 throw
+            else if (dataMap != null) dguid = GuidOf(dataMap);
             Plugin.Log("[SlotCmd] │ 载荷: t=" + type + " keys=" + DumpKeys(data) + " guid=" + (dguid ?? "无") + (dguid == null ? "（无guid则无法UAR翻译）" : ""));
 
             switch (type)
@@ -353,7 +353,7 @@ namespace HS2_ZALNEZOSlotCommandServer
         {
             // Female categories are 240 + kind, so kind 2 gives 242. Male characters only have
             // kinds 0, 1, 4 and 7, and any other kind throws.
-            if (cha.sex == (byte)1) return 240 + kind; // 女性: 240 + ClothesKind
+            if (cha.sex == 1) return 240 + kind; // 女性: 240 + ClothesKind
             switch (kind)
             {
                 case 0: return 140; // 男性上衣
@@ -374,8 +374,7 @@ namespace HS2_ZALNEZOSlotCommandServer
             {
                 if (_lstCtrlProp == null)
                 {
-                    Type ct2 = typeof(ChaControl);
-                    _lstCtrlProp = ct2.GetProperty("lstCtrl", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+                    _lstCtrlProp = typeof(ChaControl).GetProperty("lstCtrl", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
                         ?? typeof(ChaInfo).GetProperty("lstCtrl", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                     // The property is looked up once and cached. If it is not found, every later
                     // call lets items through without checking.
@@ -385,11 +384,11 @@ namespace HS2_ZALNEZOSlotCommandServer
                 if (lc == null) return;
                 MethodInfo m = lc.GetType().GetMethod("GetCategoryInfo", new Type[] { typeof(ChaListDefine.CategoryNo) });
                 if (m == null) return;
-                System.Collections.IDictionary cat2 = m.Invoke(lc, new object[] { (ChaListDefine.CategoryNo)cat }) as System.Collections.IDictionary;
-                if (cat2 == null) return;
+                System.Collections.IDictionary categoryInfo = m.Invoke(lc, new object[] { (ChaListDefine.CategoryNo)cat }) as System.Collections.IDictionary;
+                if (categoryInfo == null) return;
                 // The list is keyed by id, so a resolved id that is present lets the change
                 // proceed.
-                if (cat2.Contains(id)) return; // 清单里有 → 放行
+                if (categoryInfo.Contains(id)) return; // 清单里有 → 放行
                 throw new Exception("物品不存在: 类别" + cat + " id=" + id + (id != cardId ? "（原始id=" + cardId + "，已走Sideloader重编号解析）" : "") + (guid != null ? " guid=" + guid : "") + " —— 该mod未安装或未被Sideloader登记");
             }
             catch (Exception ex)
@@ -545,24 +544,24 @@ namespace HS2_ZALNEZOSlotCommandServer
         private static void ApplyHairExtra(ChaControl cha, int part, Dictionary<string, object> pd)
         {
             if (pd == null) return;
-            var piN = cha.chaFile.custom.hair.parts[part];
+            var partInfo = cha.chaFile.custom.hair.parts[part];
             try
             {
-                { object mv = Get(pd, "metallic", null); if (mv != null) { piN.metallic = Convert.ToSingle(mv); cha.ChangeSettingHairMetallic(part); } }
-                { object mv = Get(pd, "smoothness", null); if (mv != null) { piN.smoothness = Convert.ToSingle(mv); cha.ChangeSettingHairSmoothness(part); } }
-                { object mv = Get(pd, "meshType", null); if (mv != null) { piN.meshType = Convert.ToInt32(mv); cha.ChangeSettingHairMeshType(part); } }
-                { List<object> mc = Get(pd, "meshColor", null) as List<object>; if (mc != null && mc.Count >= 3) { piN.meshColor = new Color(Convert.ToSingle(mc[0]), Convert.ToSingle(mc[1]), Convert.ToSingle(mc[2]), mc.Count > 3 ? Convert.ToSingle(mc[3]) : 1f); cha.ChangeSettingHairMeshColor(part); } }
-                { List<object> ml = Get(pd, "meshLayout", null) as List<object>; if (ml != null && ml.Count >= 4) { piN.meshLayout = new Vector4(Convert.ToSingle(ml[0]), Convert.ToSingle(ml[1]), Convert.ToSingle(ml[2]), Convert.ToSingle(ml[3])); cha.ChangeSettingHairMeshLayout(part); } }
+                { object mv = Get(pd, "metallic", null); if (mv != null) { partInfo.metallic = Convert.ToSingle(mv); cha.ChangeSettingHairMetallic(part); } }
+                { object mv = Get(pd, "smoothness", null); if (mv != null) { partInfo.smoothness = Convert.ToSingle(mv); cha.ChangeSettingHairSmoothness(part); } }
+                { object mv = Get(pd, "meshType", null); if (mv != null) { partInfo.meshType = Convert.ToInt32(mv); cha.ChangeSettingHairMeshType(part); } }
+                { List<object> mc = Get(pd, "meshColor", null) as List<object>; if (mc != null && mc.Count >= 3) { partInfo.meshColor = new Color(Convert.ToSingle(mc[0]), Convert.ToSingle(mc[1]), Convert.ToSingle(mc[2]), mc.Count > 3 ? Convert.ToSingle(mc[3]) : 1f); cha.ChangeSettingHairMeshColor(part); } }
+                { List<object> ml = Get(pd, "meshLayout", null) as List<object>; if (ml != null && ml.Count >= 4) { partInfo.meshLayout = new Vector4(Convert.ToSingle(ml[0]), Convert.ToSingle(ml[1]), Convert.ToSingle(ml[2]), Convert.ToSingle(ml[3])); cha.ChangeSettingHairMeshLayout(part); } }
                 { List<object> al = Get(pd, "acsColorInfo", null) as List<object>;
                   // Only as many colours as both the card and the part hold are written.
                   // ChangeSettingHairAcsColor runs whenever the list is non-empty, even if every
                   // entry was skipped.
-                  if (al != null) { int n = Math.Min(al.Count, piN.acsColorInfo.Length); for (int s = 0; s < n; s++) { var dAc = al[s] is Dictionary<string, object> ? Get((Dictionary<string, object>)al[s], "color", null) as List<object> : null; if (dAc == null || dAc.Count < 3) continue; piN.acsColorInfo[s].color = new Color(Convert.ToSingle(dAc[0]), Convert.ToSingle(dAc[1]), Convert.ToSingle(dAc[2]), dAc.Count > 3 ? Convert.ToSingle(dAc[3]) : 1f); } if (n > 0) cha.ChangeSettingHairAcsColor(part); } }
+                  if (al != null) { int n = Math.Min(al.Count, partInfo.acsColorInfo.Length); for (int s = 0; s < n; s++) { var dAc = al[s] is Dictionary<string, object> acd ? Get(acd, "color", null) as List<object> : null; if (dAc == null || dAc.Count < 3) continue; partInfo.acsColorInfo[s].color = new Color(Convert.ToSingle(dAc[0]), Convert.ToSingle(dAc[1]), Convert.ToSingle(dAc[2]), dAc.Count > 3 ? Convert.ToSingle(dAc[3]) : 1f); } if (n > 0) cha.ChangeSettingHairAcsColor(part); } }
                 { List<object> bd = Get(pd, "dictBundle", null) as List<object>;
                   // At most 8 bundles are read, keyed by their position in the list. noShake is
                   // always reset to false, and the old dictionary is replaced only when at least
                   // one bundle was read.
-                  if (bd != null) { var db = new Dictionary<int, ChaFileHair.PartsInfo.BundleInfo>(); for (int bi = 0; bi < bd.Count && bi < 8; bi++) { Dictionary<string, object> dc = bd[bi] as Dictionary<string, object>; if (dc == null) continue; ChaFileHair.PartsInfo.BundleInfo bi2 = new ChaFileHair.PartsInfo.BundleInfo(); { List<object> l = Get(dc, "moveRate", null) as List<object>; if (l != null && l.Count >= 3) bi2.moveRate = new Vector3(Convert.ToSingle(l[0]), Convert.ToSingle(l[1]), Convert.ToSingle(l[2])); } { List<object> l = Get(dc, "rotRate", null) as List<object>; if (l != null && l.Count >= 3) bi2.rotRate = new Vector3(Convert.ToSingle(l[0]), Convert.ToSingle(l[1]), Convert.ToSingle(l[2])); } bi2.noShake = false; db[bi] = bi2; } if (db.Count > 0) piN.dictBundle = db; } }
+                  if (bd != null) { var db = new Dictionary<int, ChaFileHair.PartsInfo.BundleInfo>(); for (int bi = 0; bi < bd.Count && bi < 8; bi++) { Dictionary<string, object> dc = bd[bi] as Dictionary<string, object>; if (dc == null) continue; ChaFileHair.PartsInfo.BundleInfo bundle = new ChaFileHair.PartsInfo.BundleInfo(); { List<object> l = Get(dc, "moveRate", null) as List<object>; if (l != null && l.Count >= 3) bundle.moveRate = new Vector3(Convert.ToSingle(l[0]), Convert.ToSingle(l[1]), Convert.ToSingle(l[2])); } { List<object> l = Get(dc, "rotRate", null) as List<object>; if (l != null && l.Count >= 3) bundle.rotRate = new Vector3(Convert.ToSingle(l[0]), Convert.ToSingle(l[1]), Convert.ToSingle(l[2])); } bundle.noShake = false; db[bi] = bundle; } if (db.Count > 0) partInfo.dictBundle = db; } }
             }
             catch (Exception ex) { Plugin.LogWarn("[SlotCmd] applypart: 发型出厂参数消费部分失败（不影响换装）: " + ex.Message); }
         }
@@ -814,7 +813,7 @@ namespace HS2_ZALNEZOSlotCommandServer
             {
                 Type t = obj.GetType(); FieldInfo fi = t.GetField(field);
                 if (fi != null) { fi.SetValue(obj, new Color(Fl(c[0]), Fl(c[1]), Fl(c[2]), c.Count > 3 ? Fl(c[3]) : 1f)); return; }
-                PropertyInfo pi2 = t.GetProperty(field); if (pi2 != null) pi2.SetValue(obj, new Color(Fl(c[0]), Fl(c[1]), Fl(c[2]), c.Count > 3 ? Fl(c[3]) : 1f), null);
+                PropertyInfo pi = t.GetProperty(field); if (pi != null) pi.SetValue(obj, new Color(Fl(c[0]), Fl(c[1]), Fl(c[2]), c.Count > 3 ? Fl(c[3]) : 1f), null);
             }
             catch { }
         }
