@@ -52,49 +52,49 @@ namespace HS2_ZALNEZOSlotCommandServer
                     var rb = f != null ? f.GetValue(ctrl) as Renderer : null;
                     string cLog = "-";
                     string tLog = "-";
-                    string diLog = "-";
+                    string shaderLog = "-";
                     if (rb != null)
                     {
                         // Renderer.material returns a per-renderer instance, so these edits affect
                         // only this board and not other users of the shared material.
-                        Material _sm = rb.material;
+                        Material mat = rb.material;
                         if (_bgFlatState)
                         {
                             // 切到 Unlit/Color 直出，只用 _Color
-                            Shader _flat = Shader.Find("Unlit/Color");
+                            Shader flatShader = Shader.Find("Unlit/Color");
                             // The swap and the restore are skipped when the shader is already the
                             // target, so calling this every frame does not reassign the shader.
-                            if (_flat != null && _sm.shader != _flat)
+                            if (flatShader != null && mat.shader != flatShader)
                             {
                                 // Only the first shader ever replaced is remembered, so repeated
                                 // flat-mode calls never overwrite the original with Unlit/Color
                                 // and the lit branch can still restore it.
-                                if (_origBgShader == null) _origBgShader = _sm.shader;
-                                _sm.shader = _flat;
-                                diLog = "Unlit/Color";
+                                if (_origBgShader == null) _origBgShader = mat.shader;
+                                mat.shader = flatShader;
+                                shaderLog = "Unlit/Color";
                             }
-                            else diLog = "Unlit/Color(已是)";
+                            else shaderLog = "Unlit/Color(已是)";
 
-                            if (_sm.HasProperty("_Color")) { _sm.SetColor("_Color", col); cLog = _sm.GetColor("_Color").ToString(); }
+                            if (mat.HasProperty("_Color")) { mat.SetColor("_Color", col); cLog = mat.GetColor("_Color").ToString(); }
                         }
                         else
                         {
                             // 还原原 shader
-                            if (_origBgShader != null && _sm.shader != _origBgShader) { _sm.shader = _origBgShader; diLog = "还原" + _origBgShader.name; }
+                            if (_origBgShader != null && mat.shader != _origBgShader) { mat.shader = _origBgShader; shaderLog = "还原" + _origBgShader.name; }
 
                             // 官方 ChangeBGColor，再写 _Color
                             ctrl.ChangeBGColor(col);
-                            if (_sm.HasProperty("_Color")) { _sm.SetColor("_Color", col); cLog = _sm.GetColor("_Color").ToString(); }
+                            if (mat.HasProperty("_Color")) { mat.SetColor("_Color", col); cLog = mat.GetColor("_Color").ToString(); }
 
                             // 背景板贴图换成纯白，避免再染一遍目标色
-                            if (_sm.HasProperty("_MainTex") && _sm.GetTexture("_MainTex") != null)
+                            if (mat.HasProperty("_MainTex") && mat.GetTexture("_MainTex") != null)
                             {
-                                _sm.SetTexture("_MainTex", Texture2D.whiteTexture);
+                                mat.SetTexture("_MainTex", Texture2D.whiteTexture);
                                 tLog = "已中和";
                             }
                         }
                     }
-                    Log("[校光] bg 官方路径: draw3D=true(单色); 模式=" + (_bgFlatState ? "Unlit直出" : "lit双端") + "; _Color=" + cLog + "; 纹理=" + tLog + "; shader=" + diLog);
+                    Log("[校光] bg 官方路径: draw3D=true(单色); 模式=" + (_bgFlatState ? "Unlit直出" : "lit双端") + "; _Color=" + cLog + "; 纹理=" + tLog + "; shader=" + shaderLog);
 
                     // Map3D 背景板（p_ai_mi_createBG00_00）同步到目标色
                     try
@@ -108,11 +108,11 @@ namespace HS2_ZALNEZOSlotCommandServer
                                 Material mm = mr.material;
                                 if (_bgFlatState)
                                 {
-                                    Shader _flat = Shader.Find("Unlit/Color");
+                                    Shader flatShader = Shader.Find("Unlit/Color");
                                     // The map board keeps its own original shader, separate from
                                     // rendBG's, because the two renderers may use different
                                     // shaders.
-                                    if (_flat != null && mm.shader != _flat) { if (_origMapBgShader == null) _origMapBgShader = mm.shader; mm.shader = _flat; }
+                                    if (flatShader != null && mm.shader != flatShader) { if (_origMapBgShader == null) _origMapBgShader = mm.shader; mm.shader = flatShader; }
                                     if (mm.HasProperty("_Color")) mm.SetColor("_Color", col);
                                 }
                                 else
@@ -141,7 +141,7 @@ namespace HS2_ZALNEZOSlotCommandServer
         }
 
         // bg 颜色改变后背景尘埃粒子归位：按 _bgDustState 开/关
-        static void DisableBgDust()
+        static void ResetBgDust()
         {
             ApplyDustPolicy();
         }
@@ -241,9 +241,9 @@ namespace HS2_ZALNEZOSlotCommandServer
                 // The config is written as comma-separated 0-255 integers, the same format
                 // ApplyLight and the bg query parameter parse; for example 0.5,0.25,1 becomes
                 // "128,64,255".
-                string hex = Mathf.RoundToInt(on.r * 255f).ToString() + "," + Mathf.RoundToInt(on.g * 255f).ToString() + "," + Mathf.RoundToInt(on.b * 255f).ToString();
-                _bgColor.Value = hex;   // 写回配置
-                Log("[校光] 检测到原生手动改色 → 跟随并写回 BgColor: " + hex);
+                string rgbText = Mathf.RoundToInt(on.r * 255f).ToString() + "," + Mathf.RoundToInt(on.g * 255f).ToString() + "," + Mathf.RoundToInt(on.b * 255f).ToString();
+                _bgColor.Value = rgbText;   // 写回配置
+                Log("[校光] 检测到原生手动改色 → 跟随并写回 BgColor: " + rgbText);
             }
             catch { }
         }
@@ -271,20 +271,20 @@ namespace HS2_ZALNEZOSlotCommandServer
         {
             try
             {
-                var cb = customBase != null ? customBase.lightCustom : null;
-                if (cb == null) { LogWarn("[校光] lightCustom 为空，灯光未应用"); return; }
+                var light = customBase != null ? customBase.lightCustom : null;
+                if (light == null) { LogWarn("[校光] lightCustom 为空，灯光未应用"); return; }
                 string lcs = _lightColor.Value.Trim();
                 var parts = lcs.Split(',');
                 // Missing or unparsable channels fall back to 255, so an empty or partial config
                 // gives white; for example "200,100" yields (200,100,255)/255.
                 Func<int, float, float> cr = (i, def) => { float v; return (i < parts.Length && float.TryParse(parts[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v)) ? v : def; };
                 Color col = new Color(cr(0, 255f) / 255f, cr(1, 255f) / 255f, cr(2, 255f) / 255f, 1f);   // 0-255
-                cb.color = col;
+                light.color = col;
                 // Intensity is clamped to 0-4, the same range as the power query parameter.
-                cb.intensity = Mathf.Clamp(_lightPower.Value, 0f, 4f);
+                light.intensity = Mathf.Clamp(_lightPower.Value, 0f, 4f);
                 // Z rotation is always reset to 0; only pitch and yaw come from config.
-                cb.transform.localRotation = Quaternion.Euler(_lightRotX.Value, _lightRotY.Value, 0f);
-                Log("[校光] 灯光固定: 颜色=" + lcs + " 强度=" + cb.intensity + " 朝向=" + _lightRotX.Value + "/" + _lightRotY.Value);
+                light.transform.localRotation = Quaternion.Euler(_lightRotX.Value, _lightRotY.Value, 0f);
+                Log("[校光] 灯光固定: 颜色=" + lcs + " 强度=" + light.intensity + " 朝向=" + _lightRotX.Value + "/" + _lightRotY.Value);
             }
             catch (Exception ex) { LogWarn("[校光] 灯光固定异常: " + ex.Message); }
         }
@@ -304,8 +304,8 @@ namespace HS2_ZALNEZOSlotCommandServer
                 float v2; string sv2;
                 return (qp.TryGetValue(key, out sv2) && float.TryParse(sv2, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v2)) ? v2 : def;
             };
-            List<string> applied2 = new List<string>();
-            List<string> failed2 = new List<string>();
+            List<string> applied = new List<string>();
+            List<string> failed = new List<string>();
             var cha0 = GetTarget(0);
             var customBase = FindObjectOfType<CustomBase>();
 
@@ -322,39 +322,39 @@ namespace HS2_ZALNEZOSlotCommandServer
                 if (mapSprite != null)
                 {
                     Log("[校光] 场景=主游戏/H HSceneSprite@" + mapSprite.GetInstanceID());
-                    var pLL = typeof(HSceneSprite).GetField("infoMapLight", BindingFlags.Instance | BindingFlags.NonPublic);
-                    var lli = pLL == null ? null : pLL.GetValue(mapSprite) as HScene.LightInfo;
-                    if (lli == null || lli.light == null) failed2.Add("light=infoMapLight 不可用");
+                    var infoMapLightField = typeof(HSceneSprite).GetField("infoMapLight", BindingFlags.Instance | BindingFlags.NonPublic);
+                    var lightInfo = infoMapLightField == null ? null : infoMapLightField.GetValue(mapSprite) as HScene.LightInfo;
+                    if (lightInfo == null || lightInfo.light == null) failed.Add("light=infoMapLight 不可用");
                     else
                     {
                         string s;
                         if (qp.TryGetValue("light", out s))
                         {
-                            float[] _lf = Parse3(s, new float[] { 255f, 255f, 255f });
+                            float[] rgb = Parse3(s, new float[] { 255f, 255f, 255f });
                             // The existing alpha is kept; only RGB comes from the 0-255 query
                             // value, with 255 for any channel that is missing or unparsable.
-                            lli.light.color = new Color(_lf[0] / 255f, _lf[1] / 255f, _lf[2] / 255f, lli.light.color.a);
+                            lightInfo.light.color = new Color(rgb[0] / 255f, rgb[1] / 255f, rgb[2] / 255f, lightInfo.light.color.a);
                             // Sublights are given the main light's final colour, so every light in
                             // the map shares one tint.
-                            if (lli.sublights != null) foreach (var sl in lli.sublights) if (sl != null) sl.color = lli.light.color;
-                            applied2.Add("light=" + s);
+                            if (lightInfo.sublights != null) foreach (var sl in lightInfo.sublights) if (sl != null) sl.color = lightInfo.light.color;
+                            applied.Add("light=" + s);
                         }
                         if (qp.ContainsKey("rotx") || qp.ContainsKey("roty"))
                         {
-                            var er = lli.objCharaLight.transform.localEulerAngles;
+                            var er = lightInfo.objCharaLight.transform.localEulerAngles;
                             // An axis not given keeps its current Euler angle, so only rotx
                             // changes pitch and leaves yaw as it was.
                             float rx = Num("rotx", er.x); float ry = Num("roty", er.y);
-                            lli.objCharaLight.transform.localRotation = UnityEngine.Quaternion.Euler(rx, ry, 0f);
-                            applied2.Add("rotx=" + rx + "&roty=" + ry);
+                            lightInfo.objCharaLight.transform.localRotation = UnityEngine.Quaternion.Euler(rx, ry, 0f);
+                            applied.Add("rotx=" + rx + "&roty=" + ry);
                         }
                         if (qp.TryGetValue("power", out s))
                         {
                             // Power is read through Num, so an unparsable value keeps the current
                             // intensity before clamping to 0-4.
-                            float pw = Mathf.Clamp(Num("power", lli.light.intensity), 0f, 4f);
-                            lli.light.intensity = pw;
-                            applied2.Add("power=" + pw);
+                            float pw = Mathf.Clamp(Num("power", lightInfo.light.intensity), 0f, 4f);
+                            lightInfo.light.intensity = pw;
+                            applied.Add("power=" + pw);
                         }
                     }
                 }
@@ -362,28 +362,28 @@ namespace HS2_ZALNEZOSlotCommandServer
                 {
                     var bs = FindObjectsOfType<CustomBase>(); Log("[校光] 场景=maker CustomBase×" + bs.Length + " 命中@" + customBase.GetInstanceID() + " lightCustom=" + (customBase.lightCustom != null ? customBase.lightCustom.GetInstanceID().ToString() : "NULL"));
                     Light lc = customBase.lightCustom;
-                    if (lc == null) failed2.Add("light=lightCustom 未初始化");
+                    if (lc == null) failed.Add("light=lightCustom 未初始化");
                     else
                     {
                         string s;
                         if (qp.TryGetValue("light", out s))
                         {
-                            float[] _lf = Parse3(s, new float[] { 255f, 255f, 255f });
-                            lc.color = new Color(_lf[0] / 255f, _lf[1] / 255f, _lf[2] / 255f, lc.color.a);   // 0-255
+                            float[] rgb = Parse3(s, new float[] { 255f, 255f, 255f });
+                            lc.color = new Color(rgb[0] / 255f, rgb[1] / 255f, rgb[2] / 255f, lc.color.a);   // 0-255
                             Log("[校光] light 已写并回读: " + lc.color + " 强度=" + lc.intensity);
-                            applied2.Add("light=" + s);
+                            applied.Add("light=" + s);
                         }
                         if (qp.ContainsKey("rotx") || qp.ContainsKey("roty"))
                         {
                             var er = lc.transform.localEulerAngles;
                             float rx = Num("rotx", er.x); float ry = Num("roty", er.y);
                             lc.transform.localRotation = UnityEngine.Quaternion.Euler(rx, ry, 0f);
-                            applied2.Add("rotx=" + rx + "&roty=" + ry);
+                            applied.Add("rotx=" + rx + "&roty=" + ry);
                         }
-                        if (qp.TryGetValue("power", out s)) { lc.intensity = Mathf.Clamp(Num("power", lc.intensity), 0f, 4f); applied2.Add("power=" + s); }
+                        if (qp.TryGetValue("power", out s)) { lc.intensity = Mathf.Clamp(Num("power", lc.intensity), 0f, 4f); applied.Add("power=" + s); }
                     }
                 }
-                else failed2.Add("light=无主游戏 HSceneSprite 也无捏人 CustomBase");
+                else failed.Add("light=无主游戏 HSceneSprite 也无捏人 CustomBase");
             }
             string val;
             if (qp.TryGetValue("bg", out val))
@@ -394,19 +394,19 @@ namespace HS2_ZALNEZOSlotCommandServer
                 Color bc = new Color(bf[0] / 255f, bf[1] / 255f, bf[2] / 255f, 1f);
                 if (ApplyBgColor(bc, customBase))
                 {
-                    applied2.Add("bg=" + val);
+                    applied.Add("bg=" + val);
                 }
-                else failed2.Add("bg=设置失败（无相机也无 customCtrl）");
+                else failed.Add("bg=设置失败（无相机也无 customCtrl）");
             }
             // 环境光开关：写 GraphicData.AmbientLight 并调用 BaseMap.EnvironmentLightObjectsVisible
             if (qp.TryGetValue("ambient", out val))
             {
                 // Any value other than exactly "0" switches ambient on, including an empty string
                 // or "false".
-                bool on2 = (val != "0");
-                Manager.Config.GraphicData.AmbientLight = on2;
-                if (SingletonInitializer<Manager.BaseMap>.instance != null) SingletonInitializer<Manager.BaseMap>.instance.EnvironmentLightObjectsVisible(on2);
-                applied2.Add("ambient=" + (on2 ? "1" : "0"));
+                bool ambientOn = (val != "0");
+                Manager.Config.GraphicData.AmbientLight = ambientOn;
+                if (SingletonInitializer<Manager.BaseMap>.instance != null) SingletonInitializer<Manager.BaseMap>.instance.EnvironmentLightObjectsVisible(ambientOn);
+                applied.Add("ambient=" + (ambientOn ? "1" : "0"));
             }
             // 人体定制：mannequin 时补默认 skin/nip/lip/posepause/pushup
             if (cha0 != null)
@@ -426,14 +426,14 @@ namespace HS2_ZALNEZOSlotCommandServer
                 // The effective parameters, defaults included, are stashed before they are
                 // applied.
                 StashMannequinQp(mq);
-                ApplyMannequinSpec(cha0, mq as Dictionary<string, string>, customBase, applied2, failed2);
+                ApplyMannequinSpec(cha0, mq, customBase, applied, failed);
             }
             // An error is returned only when nothing was applied and nothing failed, meaning no
             // recognised key led to any action.
-            if (applied2.Count == 0 && failed2.Count == 0) return Json.Err("无有效参数（支持 light/rotx/roty/power/bg/ambient/skin/mannequin/nip/lip/posepause/pushup；RGB 0-255）");
+            if (applied.Count == 0 && failed.Count == 0) return Json.Err("无有效参数（支持 light/rotx/roty/power/bg/ambient/skin/mannequin/nip/lip/posepause/pushup；RGB 0-255）");
             // Failures are still reported inside an Ok result, so a partial success is not an
             // error response.
-            var res = new Dictionary<string, object>{{"applied", string.Join(",", applied2.ToArray())}}; if (failed2.Count > 0) res["failed"] = string.Join("；", failed2.ToArray()); return Json.Ok(res);
+            var res = new Dictionary<string, object>{{"applied", string.Join(",", applied.ToArray())}}; if (failed.Count > 0) res["failed"] = string.Join("；", failed.ToArray()); return Json.Ok(res);
         }
 
 
@@ -474,14 +474,14 @@ namespace HS2_ZALNEZOSlotCommandServer
             // 皮肤色：改 skinColor（可选 sgloss/smetallic），再重建身体/脸部贴图
             if (qp.TryGetValue("skin", out s))
             {
-                var _sx = s.Split(',');
+                var skinParts = s.Split(',');
                 AIChara.ChaFileBody bd1 = cha0.chaFile.custom.body;
                 Color c1 = bd1.skinColor;
-                float[] _sf = new float[] { 128f, 128f, 128f };
+                float[] skinRgb = new float[] { 128f, 128f, 128f };
                 // Skin channels default to 128 each if missing or unparsable; alpha is kept from
                 // the current skin colour.
-                for (int _si = 0; _si < 3 && _si < _sx.Length; _si++) { float _sv2; if (float.TryParse(_sx[_si], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _sv2)) _sf[_si] = _sv2; }
-                var c2 = new Color(_sf[0] / 255f, _sf[1] / 255f, _sf[2] / 255f, c1.a);
+                for (int i = 0; i < 3 && i < skinParts.Length; i++) { float v; if (float.TryParse(skinParts[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v)) skinRgb[i] = v; }
+                var c2 = new Color(skinRgb[0] / 255f, skinRgb[1] / 255f, skinRgb[2] / 255f, c1.a);
                 string glosp = "";
                 // Gloss and metallic are changed only when their keys are present; an unparsable
                 // value keeps the old one.
@@ -537,24 +537,24 @@ namespace HS2_ZALNEZOSlotCommandServer
             {
                 try
                 {
-                    Type kt = null;
+                    Type pushUpType = null;
                     // The type is looked up by name across loaded assemblies so the plugin runs
                     // whether or not PushUp is installed, with no hard reference to it.
                     foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
                     {
-                        kt = asm.GetType("PushUpAI.PushUpController");
-                        if (kt != null) break;
+                        pushUpType = asm.GetType("PushUpAI.PushUpController");
+                        if (pushUpType != null) break;
                     }
-                    Log("[校光] pushup: 类型探测=" + (kt != null ? kt.FullName : "NULL"));
-                    if (kt == null) failed.Add("pushup=PushUp 插件未安装");
+                    Log("[校光] pushup: 类型探测=" + (pushUpType != null ? pushUpType.FullName : "NULL"));
+                    if (pushUpType == null) failed.Add("pushup=PushUp 插件未安装");
                     else
                     {
-                        Component pc = cha0.GetComponent(kt);
+                        Component pc = cha0.GetComponent(pushUpType);
                         Log("[校光] pushup: 控制器=" + (pc != null ? pc.GetInstanceID().ToString() : "NULL") + " @ " + cha0.name);
                         if (pc == null) failed.Add("pushup=控制器缺失");
                         else
                 {
-                        var pInfo = kt.GetProperty("Info");
+                        var pInfo = pushUpType.GetProperty("Info");
                         object info = pInfo != null ? pInfo.GetValue(pc, null) : null;
                         Log("[校光] pushup: Info=" + (info != null ? "OK" : "NULL"));
                         if (info != null)
@@ -571,32 +571,32 @@ namespace HS2_ZALNEZOSlotCommandServer
                                 else { var ff = it.GetField(pf); if (ff != null) cd = ff.GetValue(info); }
                                 if (cd == null) { Log("[校光] pushup: Info." + pf + "=NULL"); continue; }
                                 Type ct = cd.GetType();
-                                Func<string, object> gi = delegate(string n) { var pp = ct.GetProperty(n); if (pp != null) return pp.GetValue(cd, null); var ff = ct.GetField(n); return ff != null ? ff.GetValue(cd) : null; };
+                                Func<string, object> getMember = delegate(string n) { var pp = ct.GetProperty(n); if (pp != null) return pp.GetValue(cd, null); var ff = ct.GetField(n); return ff != null ? ff.GetValue(cd) : null; };
                                 // A member that cannot be found is skipped silently; the read-back
                                 // log below shows whether each write took effect.
-                                Action<string, object> si = delegate(string n, object v) { var pp = ct.GetProperty(n); if (pp != null && pp.CanWrite) pp.SetValue(cd, v, null); else { var ff = ct.GetField(n); if (ff != null) ff.SetValue(cd, v); } };
-                                si("EnablePushUp", true);
-                                si("Firmness", 0f);
-                                si("Lift", 0f);
-                                si("PushTogether", 0f);
-                                si("Squeeze", 0f);
-                                si("CenterNipples", 0f);
-                                si("FlattenNipples", true);
-                                si("HideNipples", true);
-                                si("HideAccessories", false);
-                                si("Corset", 0f);
-                                si("CorsetHalf", true);
-                                Log("[校光] pushup: Info." + pf + " 回读 Enable=" + gi("EnablePushUp") + " Firmness=" + gi("Firmness") + " Flatten=" + gi("FlattenNipples") + " HideNip=" + gi("HideNipples") + "（应为 True/0/True/True）");
+                                Action<string, object> setMember = delegate(string n, object v) { var pp = ct.GetProperty(n); if (pp != null && pp.CanWrite) pp.SetValue(cd, v, null); else { var ff = ct.GetField(n); if (ff != null) ff.SetValue(cd, v); } };
+                                setMember("EnablePushUp", true);
+                                setMember("Firmness", 0f);
+                                setMember("Lift", 0f);
+                                setMember("PushTogether", 0f);
+                                setMember("Squeeze", 0f);
+                                setMember("CenterNipples", 0f);
+                                setMember("FlattenNipples", true);
+                                setMember("HideNipples", true);
+                                setMember("HideAccessories", false);
+                                setMember("Corset", 0f);
+                                setMember("CorsetHalf", true);
+                                Log("[校光] pushup: Info." + pf + " 回读 Enable=" + getMember("EnablePushUp") + " Firmness=" + getMember("Firmness") + " Flatten=" + getMember("FlattenNipples") + " HideNip=" + getMember("HideNipples") + "（应为 True/0/True/True）");
                             }
                             // RecalculateBody runs once, after both Bra and Top are set, so the
                             // body is rebuilt with the final values.
-                            var mi = kt.GetMethod("RecalculateBody");
+                            var mi = pushUpType.GetMethod("RecalculateBody");
                             mi.Invoke(pc, null);
                             Log("[校光] pushup: RecalculateBody 已调");
                             applied.Add("pushup=1");
                         }
                     }   // else pc != null
-                }       // else kt != null
+                }       // else pushUpType != null
             }           // try
                 catch (Exception pe) { failed.Add("pushup=失败:" + pe.Message); Log("[校光] pushup 异常: " + pe); }
             }

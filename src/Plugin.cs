@@ -149,7 +149,7 @@ namespace HS2_ZALNEZOSlotCommandServer
                 string full = null;
                 // The name lookup must not break the list. A character whose name cannot be read
                 // falls back to "chara N".
-                try { full = ((ChaInfo)_animStudioCharas[i].Value.charInfo).fileParam.fullname; } catch { }
+                try { full = _animStudioCharas[i].Value.charInfo.fileParam.fullname; } catch { }
                 l.Add(new Dictionary<string, object> { { "index", i }, { "name", string.IsNullOrEmpty(full) ? ("chara " + i) : full } });
             }
             return l;
@@ -175,7 +175,7 @@ namespace HS2_ZALNEZOSlotCommandServer
             if (_animReplayChara >= 0)
             {
                 var c = _animReplayChara;
-                var g = _animReplayAnim;
+                var anim = _animReplayAnim;
                 // Both fields are cleared before the replay runs, so a queued replay fires exactly
                 // once even if resolving the character fails.
                 _animReplayChara = -1;
@@ -184,7 +184,7 @@ namespace HS2_ZALNEZOSlotCommandServer
                 var ch = ResolveAnimChara(c, out err);
                 // The character may have been removed or renumbered since the request. The replay
                 // is skipped quietly when it no longer resolves or has no animBody.
-                if (ch != null && g != null && ch.animBody != null) ch.AnimPlay(g);
+                if (ch != null && anim != null && ch.animBody != null) ch.AnimPlay(anim);
             }
             // 演播室每 30 帧刷新一次角色清单；不在演播室时每帧刷新（清空）
             if (AnimMode == "studio") { _animStudioFrame++; if (_animStudioSignature < 0 || _animStudioFrame % 30 == 0) RefreshAnimStudioCharas(); }
@@ -422,7 +422,7 @@ namespace HS2_ZALNEZOSlotCommandServer
                     if (p.Length == 0) throw new Exception("empty command");
                     // The target is resolved once, on the first non-empty line, and every later
                     // line in the batch applies to that same character 0.
-                    if (target == null) { target = GetTarget(0); one["chara"] = ((ChaInfo)target).fileParam.fullname; }
+                    if (target == null) { target = GetTarget(0); one["chara"] = target.fileParam.fullname; }
                     switch (p[0].ToLowerInvariant())
                     {
                         case "clothes":
@@ -440,15 +440,15 @@ namespace HS2_ZALNEZOSlotCommandServer
                         case "colorsfromacc":
                             DoColorsFromCard(target, p, true); break;
                         case "applypart":     // name [slot]
-                            var abody = string.Join(" ", p.Skip(1));
+                            var partName = string.Join(" ", p.Skip(1));
                             // A trailing slot token is only split off when at least two arguments
                             // follow the op. A single-word name that happens to match a slot token
                             // is kept as the name.
-                            var abslot = (p.Length > 2 && IsSlotToken(p[p.Length - 1])) ? p[p.Length - 1] : null;
-                            if (abslot != null) abody = string.Join(" ", p.Skip(1).Take(p.Length - 2));
+                            var partSlot = (p.Length > 2 && IsSlotToken(p[p.Length - 1])) ? p[p.Length - 1] : null;
+                            if (partSlot != null) partName = string.Join(" ", p.Skip(1).Take(p.Length - 2));
                             // Names arrive URL-escaped and may be quoted. Unescaping and trimming
                             // quotes lets names that contain spaces pass through the space-split.
-                            one["result"] = LibraryCard.Apply(target, Uri.UnescapeDataString(abody).Trim('"'), false, abslot);
+                            one["result"] = LibraryCard.Apply(target, Uri.UnescapeDataString(partName).Trim('"'), false, partSlot);
                             break;
                         case "wearset":       // name
                             var ws = Uri.UnescapeDataString(string.Join(" ", p.Skip(1))).Trim('"');
@@ -482,18 +482,18 @@ namespace HS2_ZALNEZOSlotCommandServer
                             // Only lowercase on/off or 1/0 are accepted.
                             if (p.Length < 2 || (p[1] != "on" && p[1] != "off" && p[1] != "1" && p[1] != "0"))
                                 throw new Exception("usage: bgdust on|off");
-                            bool becDust = (p[1] == "on" || p[1] == "1");
+                            bool dustOn = (p[1] == "on" || p[1] == "1");
                             // Writing the config entry persists the choice. Applying the
                             // background change is left to whatever watches this setting.
-                            _bgDust.Value = becDust;
-                            one["result"] = "bgdust=" + (becDust ? "1" : "0") + "（已写 BgDust 配置）";
+                            _bgDust.Value = dustOn;
+                            one["result"] = "bgdust=" + (dustOn ? "1" : "0") + "（已写 BgDust 配置）";
                             break;
                         case "bgflat":  // bgflat on|off → 写 BgFlat 配置
                             if (p.Length < 2 || (p[1] != "on" && p[1] != "off" && p[1] != "1" && p[1] != "0"))
                                 throw new Exception("usage: bgflat on|off");
-                            bool becFlat = (p[1] == "on" || p[1] == "1");
-                            _bgFlat.Value = becFlat;
-                            one["result"] = "bgflat=" + (becFlat ? "1" : "0") + "（已写 BgFlat 配置）";
+                            bool flatOn = (p[1] == "on" || p[1] == "1");
+                            _bgFlat.Value = flatOn;
+                            one["result"] = "bgflat=" + (flatOn ? "1" : "0") + "（已写 BgFlat 配置）";
                             break;
                         default:
                             throw new Exception("unknown op: " + p[0]);
@@ -503,7 +503,7 @@ namespace HS2_ZALNEZOSlotCommandServer
                 catch (Exception ex) { one["error"] = ex.GetBaseException().Message; LogWarn("[SlotCmd] batch 指令异常(完整堆栈): " + (p.Length > 0 ? p[0] : "") + "\n" + ex); }
                 results.Add(one);
             }
-            if (lines.Length > 0) Log("[SlotCmd] /batch " + lines.Length + " 行 target=" + (target == null ? "?" : ((ChaInfo)target).fileParam.fullname) + " sex=" + (target == null ? "?" : ((ChaInfo)target).sex.ToString()) + ": " + string.Join(" | ", lines));
+            if (lines.Length > 0) Log("[SlotCmd] /batch " + lines.Length + " 行 target=" + (target == null ? "?" : target.fileParam.fullname) + " sex=" + (target == null ? "?" : target.sex.ToString()) + ": " + string.Join(" | ", lines));
             // 收尾：整体套一次 AssignCoordinate，再通知造型器刷新 UI
             if (target != null)
             {
@@ -515,8 +515,7 @@ namespace HS2_ZALNEZOSlotCommandServer
             // Setting these flags asks the maker to rebuild its panels and accessory list so the
             // UI shows the new coordinate. Outside the maker it is skipped.
             try { var cc = Singleton<CustomBase>.Instance; if (cc != null) { cc.updateCustomUI = true; cc.forceUpdateAcsList = true; } } catch { }
-            var batchOk = new Dictionary<string, object> { { "results", results } };
-            return Json.Ok(batchOk);
+            return Json.Ok(new Dictionary<string, object> { { "results", results } });
         }
         string DoClothes(ChaControl cha, string[] p)
         {
@@ -533,7 +532,7 @@ namespace HS2_ZALNEZOSlotCommandServer
                 return $"kind={kind} 脱 ({before}→0)";
             }
 
-            var cat = ClothesCat(((ChaInfo)cha).sex, kind);
+            var cat = ClothesCat(cha.sex, kind);
             LibraryCard.ItemPrecheck(cha, (int)cat, id, id, null);
             part.id = id;
             // Explicit colours replace the prefab defaults. The defaults are only applied when no

@@ -253,8 +253,8 @@ namespace HS2_ZALNEZOSlotCommandServer
                 ChaListDefine.CategoryNo cat = ClothesCat(cha.sex, kind);
                 ListInfoBase info = cha.lstCtrl.GetListInfo(cat, id);
                 if (info == null) return false;
-                string bundle = info.GetInfo((ChaListDefine.KeyType)15);
-                string asset = info.GetInfo((ChaListDefine.KeyType)16);
+                string bundle = info.GetInfo(ChaListDefine.KeyType.MainAB);
+                string asset = info.GetInfo(ChaListDefine.KeyType.MainObj);
                 if (string.IsNullOrEmpty(bundle) || string.IsNullOrEmpty(asset)) return false;
                 GameObject prefab = CommonLib.LoadAsset<GameObject>(bundle, asset, false, null);
                 if (prefab == null) return false;
@@ -350,8 +350,8 @@ namespace HS2_ZALNEZOSlotCommandServer
             // zombie 守卫：挂 FaceBlendShape.OnLateUpdate 前置
             try
             {
-                var chaLoadType = AccessTools.TypeByName("FaceBlendShape");
-                var onLate = chaLoadType == null ? null : chaLoadType.GetMethod("OnLateUpdate",
+                var faceBlendShapeType = AccessTools.TypeByName("FaceBlendShape");
+                var onLate = faceBlendShapeType == null ? null : faceBlendShapeType.GetMethod("OnLateUpdate",
                     BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 if (onLate != null)
                 {
