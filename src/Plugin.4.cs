@@ -199,15 +199,15 @@ namespace HS2_ZALNEZOSlotCommandServer
                 float tmpf;
                 if (e >= 7 && float.TryParse(sp[e - 1], NumberStyles.Float, CultureInfo.InvariantCulture, out tmpf)) { heightOff = tmpf; e--; }
                 if (heightOff.HasValue && e >= 7 && float.TryParse(sp[e - 1], NumberStyles.Float, CultureInfo.InvariantCulture, out tmpf)) { fov = tmpf; e--; }
-                int fc = (sp.Length - e) + 5; // 实际剥掉的尾段数 = 可选段数 + 5 固定段
+                int tailCount = (sp.Length - e) + 5; // 实际剥掉的尾段数 = 可选段数 + 5 固定段
                 string cat = Uri.UnescapeDataString(sp[e - 1]);
                 float cx = 50f, cy = 50f;
-                if (!float.TryParse(sp[sp.Length - fc + 3], NumberStyles.Float, CultureInfo.InvariantCulture, out cy)) cy = 50f;
-                if (!float.TryParse(sp[sp.Length - fc + 2], NumberStyles.Float, CultureInfo.InvariantCulture, out cx)) cx = 50f;
-                int rh = ParseInt(sp[sp.Length - fc + 1], 768);
-                int rw = ParseInt(sp[sp.Length - fc], 512);
-                // 最后 fc 段固定是 rw/rh/cx/cy/分类（及可选段），前面都是路径
-                string fpath = Uri.UnescapeDataString(string.Join("/", sp, 0, sp.Length - fc));
+                if (!float.TryParse(sp[sp.Length - tailCount + 3], NumberStyles.Float, CultureInfo.InvariantCulture, out cy)) cy = 50f;
+                if (!float.TryParse(sp[sp.Length - tailCount + 2], NumberStyles.Float, CultureInfo.InvariantCulture, out cx)) cx = 50f;
+                int rh = ParseInt(sp[sp.Length - tailCount + 1], 768);
+                int rw = ParseInt(sp[sp.Length - tailCount], 512);
+                // 最后 tailCount 段固定是 rw/rh/cx/cy/分类（及可选段），前面都是路径
+                string fpath = Uri.UnescapeDataString(string.Join("/", sp, 0, sp.Length - tailCount));
                 string jid = Guid.NewGuid().ToString("N");
                 RenderJob rj = new RenderJob();
                 _renders[jid] = rj;
@@ -307,8 +307,8 @@ namespace HS2_ZALNEZOSlotCommandServer
                 float sgloss = qf("gloss", float.NaN), smetal = qf("metallic", float.NaN);
                 bool hasSkin = !float.IsNaN(sr) && !float.IsNaN(sg) && !float.IsNaN(sb);
                 // 含角色数据标记的卡走完整载入，否则只换装。
-                byte[] cardHeader = File.ReadAllBytes(rpath);
-                bool isChara = IndexOfBytes(cardHeader, CharaPatBytes, 0) >= 0;
+                byte[] cardBytes = File.ReadAllBytes(rpath);
+                bool isChara = IndexOfBytes(cardBytes, CharaPatBytes, 0) >= 0;
                 ManualResetEventSlim done = new ManualResetEventSlim(false);
                 string rcResult = null, rcError = null;
                 Enqueue(() =>
@@ -332,12 +332,11 @@ namespace HS2_ZALNEZOSlotCommandServer
                         string skin = "skipped";
                         if (hasSkin) { PresetSkinColors(cha, sr, sg, sb, sgloss, smetal); ApplySkinColorSeq(cha); skin = "applied"; }
                         // 换装/肤色没有载入事件可等，等动态衣物静稳后再返回。
-                        string w0 = wear, s0 = skin;
                         StartCoroutine(SettleDynamic(_settleFrames.Value, (w, mm) =>
                         {
                             rcResult = Json.Ok(new Dictionary<string, object>
                             { { "ok", true }, { "card", rpath }, { "reload_ms", 0 },
-                              { "wearset", w0 }, { "skincolor", s0 },
+                              { "wearset", wear }, { "skincolor", skin },
                               { "settle_frames", w }, { "settle_max_ms", (int)mm } });
                             done.Set();
                         }));
@@ -382,8 +381,8 @@ namespace HS2_ZALNEZOSlotCommandServer
                 Func<string, float, float> qf = (key, def) =>
                 {
                     string v;
-                    float out_;
-                    return qp.TryGetValue(key, out v) && float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out out_) ? out_ : def;
+                    float parsed;
+                    return qp.TryGetValue(key, out v) && float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out parsed) ? parsed : def;
                 };
                 EnqueueAndWait(ctx, () =>
                 {
@@ -542,14 +541,14 @@ namespace HS2_ZALNEZOSlotCommandServer
                         if (qp.ContainsKey("hide1")) { p.hideOpt[1] = qf("hide1", p.hideOpt[1] ? 1 : 0) != 0; hideTouched = true; }
                         if (touched) cha.ChangeCustomClothes(slot, true, false, false, false);
                         if (brk) cha.ChangeBreakClothes(slot);
-                        var r0 = new Dictionary<string, object>
+                        var result = new Dictionary<string, object>
                         {
                             { "applied", "slot=" + slot.ToString() + "&ci=" + ci.ToString() },
                             { "colorRefreshed", touched }, { "breakRefreshed", brk },
                             { "hideWrittenNoRefresh", hideTouched },
                         };
-                        if (colorOut != null) r0["color"] = colorOut;
-                        return Json.Ok(r0);
+                        if (colorOut != null) result["color"] = colorOut;
+                        return Json.Ok(result);
                     }
                 });
                 return;
@@ -557,8 +556,8 @@ namespace HS2_ZALNEZOSlotCommandServer
             // 导出默认服装：/exportdefaults 启动（scope=all 为全部），/exportdefaults/status 轮询，/exportdefaults/result 取结果。
             if (req.HttpMethod == "GET" && path == "/exportdefaults")
             {
-                string allMode = q["scope"];
-                SafeWrite(ctx, 200, StartExportDefaults(allMode == "all"));
+                string scope = q["scope"];
+                SafeWrite(ctx, 200, StartExportDefaults(scope == "all"));
                 return;
             }
             if (req.HttpMethod == "GET" && path == "/exportdefaults/status")

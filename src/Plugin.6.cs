@@ -114,9 +114,9 @@ namespace HS2_ZALNEZOSlotCommandServer
                     int id = Convert.ToInt32(de.Key);
                     var lt = li.GetType();
                     var mGet = lt.GetMethod("GetInfoInt", new Type[] { typeof(ChaListDefine.KeyType) });
-                    // Entries whose key type 5 value equals 99 are skipped outright, before the id
+                    // Entries whose Possess value equals 99 are skipped outright, before the id
                     // and name checks.
-                    if (mGet != null && Convert.ToInt32(mGet.Invoke(li, new object[] { (ChaListDefine.KeyType)5 })) == 99) continue;
+                    if (mGet != null && Convert.ToInt32(mGet.Invoke(li, new object[] { ChaListDefine.KeyType.Possess })) == 99) continue;
                     string name = (lt.GetProperty("Name") != null ? lt.GetProperty("Name").GetValue(li, null) : null) as string;
                     if (name == null) name = (lt.GetField("Name") != null ? lt.GetField("Name").GetValue(li) : null) as string ?? "";
                     // Ids below zero are always dropped; id 0 is kept only when allowIdZero is

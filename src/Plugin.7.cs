@@ -17,8 +17,8 @@ namespace HS2_ZALNEZOSlotCommandServer
             try
             {
                 AIChara.ListInfoBase li = cha.lstCtrl.GetListInfo((AIChara.ChaListDefine.CategoryNo)cat, id);
-                string ab = li != null ? li.GetInfo((AIChara.ChaListDefine.KeyType)15) : null;
-                string asset = li != null ? li.GetInfo((AIChara.ChaListDefine.KeyType)16) : null;
+                string ab = li != null ? li.GetInfo(AIChara.ChaListDefine.KeyType.MainAB) : null;
+                string asset = li != null ? li.GetInfo(AIChara.ChaListDefine.KeyType.MainObj) : null;
                 // Empty or "0" bundle or asset values count as no prefab. The method then fails
                 // without attempting a load.
                 if (!string.IsNullOrEmpty(ab) && ab != "0" && !string.IsNullOrEmpty(asset) && asset != "0")
@@ -92,7 +92,7 @@ namespace HS2_ZALNEZOSlotCommandServer
         /// A missing member makes GetMember return null, and the unboxing cast then throws, so the
         /// caller must catch. The Type argument is not read.
         /// </summary>
-        private static void AppendColor(StringBuilder sb, Type colorInfoType, object ci)
+        private static void AppendClothesColorInfo(StringBuilder sb, Type colorInfoType, object ci)
         {
             CultureInfo inv = CultureInfo.InvariantCulture;
             sb.Append("\"baseColor\":");
@@ -118,8 +118,8 @@ namespace HS2_ZALNEZOSlotCommandServer
             try
             {
                 AIChara.ListInfoBase li = cha.lstCtrl.GetListInfo((AIChara.ChaListDefine.CategoryNo)cat, id);
-                string ab = li != null ? li.GetInfo((AIChara.ChaListDefine.KeyType)15) : null;
-                string asset = li != null ? li.GetInfo((AIChara.ChaListDefine.KeyType)16) : null;
+                string ab = li != null ? li.GetInfo(AIChara.ChaListDefine.KeyType.MainAB) : null;
+                string asset = li != null ? li.GetInfo(AIChara.ChaListDefine.KeyType.MainObj) : null;
                 if (!string.IsNullOrEmpty(ab) && ab != "0" && !string.IsNullOrEmpty(asset) && asset != "0")
                 {
                     GameObject go = CommonLib.LoadAsset<GameObject>(ab, asset, false, null);
@@ -439,7 +439,7 @@ namespace HS2_ZALNEZOSlotCommandServer
                 string uiAB = null, uiTex = null;
                 try
                 {
-                    List<CharaCustom.CustomSelectInfo> lists = CharaCustom.CvsBase.CreateSelectList((AIChara.ChaListDefine.CategoryNo)cat, (AIChara.ChaListDefine.KeyType)(-1));
+                    List<CharaCustom.CustomSelectInfo> lists = CharaCustom.CvsBase.CreateSelectList((AIChara.ChaListDefine.CategoryNo)cat, AIChara.ChaListDefine.KeyType.Unknown);
                     if (lists != null) foreach (CharaCustom.CustomSelectInfo si in lists) if (si.id == id) { uiAB = si.assetBundle; uiTex = si.assetName; break; }
                 }
                 catch (Exception ex) { return Json.Err("CreateSelectList 异常: " + ex.Message); }
@@ -535,7 +535,7 @@ namespace HS2_ZALNEZOSlotCommandServer
                 try
                 {
                     List<CharaCustom.CustomSelectInfo> lists = CharaCustom.CvsBase.CreateSelectList(
-                        (AIChara.ChaListDefine.CategoryNo)cat, (AIChara.ChaListDefine.KeyType)(-1));
+                        (AIChara.ChaListDefine.CategoryNo)cat, AIChara.ChaListDefine.KeyType.Unknown);
                     if (lists != null)
                     {
                         uiMap = new Dictionary<int, Tuple<string, string>>();
@@ -550,7 +550,7 @@ namespace HS2_ZALNEZOSlotCommandServer
                     {
                         AIChara.ListInfoBase info = kv.Value;
                         string name8 = info.GetInfo((AIChara.ChaListDefine.KeyType)8);
-                        string name6 = info.GetInfo((AIChara.ChaListDefine.KeyType)6);
+                        string name6 = info.GetInfo(AIChara.ChaListDefine.KeyType.Name);
                         // Name prefers KeyType 8, then 6, treating "0" or null as absent. In
                         // native scope, info.Name fills a remaining gap.
                         string name = name8 != null && name8 != "0" ? name8 : name6 != null && name6 != "0" ? name6 : null;
@@ -562,7 +562,7 @@ namespace HS2_ZALNEZOSlotCommandServer
                             // In native scope, entries whose KeyType 5 equals 99 are skipped. So
                             // is any name not ending in U+180E. UAR is never consulted, and the
                             // slot is the local id.
-                            if (info.GetInfoInt((AIChara.ChaListDefine.KeyType)5) == 99) continue;
+                            if (info.GetInfoInt(AIChara.ChaListDefine.KeyType.Possess) == 99) continue;
                             string nm = info.Name;
                             if (nm == null || !nm.EndsWith("\u180E")) continue;
                             if (name == null) name = nm;
@@ -580,10 +580,10 @@ namespace HS2_ZALNEZOSlotCommandServer
                             if (scope == "mods" && guid == BaseGameGuid) continue;
                         }
 
-                        string tex = info.GetInfo((AIChara.ChaListDefine.KeyType)86);
+                        string tex = info.GetInfo(AIChara.ChaListDefine.KeyType.ThumbTex);
                         // "0" marks an absent thumbnail value, so it is stored as null.
                         if (tex == "0") tex = null;
-                        string thumbAB = info.GetInfo((AIChara.ChaListDefine.KeyType)85);
+                        string thumbAB = info.GetInfo(AIChara.ChaListDefine.KeyType.ThumbAB);
                         if (thumbAB == "0") thumbAB = null;
                         string zip = null;
                         // A zipmod path is looked up only for mod entries. If the lookup fails,

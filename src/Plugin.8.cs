@@ -664,13 +664,13 @@ namespace HS2_ZALNEZOSlotCommandServer
         // 目标角色：maker 优先；Studio 里先取选中角色，再取场景内全部角色
         internal ChaControl GetTarget(int index)
         {
-            var cA = CustomBase.Instance;
+            var customBase = CustomBase.Instance;
             // In maker, the edited character is always returned and index is ignored.
-            if (cA != null && cA.chaCtrl != null) return cA.chaCtrl;
+            if (customBase != null && customBase.chaCtrl != null) return customBase.chaCtrl;
             var studio = Studio.Studio.Instance;
             if (studio == null) throw new Exception("no target: not in maker or studio");
-            var g3 = new List<ChaControl>();
-            var g4 = new List<ChaControl>();
+            var sceneCharas = new List<ChaControl>();
+            var selectedCharas = new List<ChaControl>();
             try
             {
                 var nodes = studio.treeNodeCtrl.selectNodes;
@@ -678,7 +678,7 @@ namespace HS2_ZALNEZOSlotCommandServer
                     foreach (var nd in nodes)
                     {
                         var oci = NodeToOCI(nd);
-                        if (oci != null) g4.Add(oci.charInfo);
+                        if (oci != null) selectedCharas.Add(oci.charInfo);
                     }
             }
             catch { }
@@ -687,16 +687,16 @@ namespace HS2_ZALNEZOSlotCommandServer
                 foreach (var pr in studio.dicInfo)
                 {
                     var oci = pr.Value as OCIChar;
-                    if (oci != null) g3.Add(oci.charInfo);
+                    if (oci != null) sceneCharas.Add(oci.charInfo);
                 }
             }
             catch { }
             // Selected Studio characters take priority over all scene characters. An out-of-range
             // index falls back to the first entry.
-            if (g4.Count > 0) return index < g4.Count ? g4[index] : g4[0];
+            if (selectedCharas.Count > 0) return index < selectedCharas.Count ? selectedCharas[index] : selectedCharas[0];
             // If the selection is empty, the index applies to scene characters in dicInfo
             // enumeration order.
-            if (g3.Count == 0) throw new Exception("no character in scene"); return index < g3.Count ? g3[index] : g3[0];
+            if (sceneCharas.Count == 0) throw new Exception("no character in scene"); return index < sceneCharas.Count ? sceneCharas[index] : sceneCharas[0];
         }
     }
 }

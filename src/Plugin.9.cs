@@ -670,16 +670,15 @@ namespace HS2_ZALNEZOSlotCommandServer
         {
             try
             {
-                int start = IndexOfBytes(d, CharaPatBytes, 0);
-                if (start < 0) return null;
-                int p = start;
-                p = SkipRls(d, p);
-                p = SkipRls(d, p);
+                int p = IndexOfBytes(d, CharaPatBytes, 0);
+                if (p < 0) return null;
+                p = SkipLengthPrefixedString(d, p);
+                p = SkipLengthPrefixedString(d, p);
                 // Skips a fixed 4-byte field sitting between the second and third length-prefixed
                 // strings.
                 p += 4;
-                p = SkipRls(d, p);
-                p = SkipRls(d, p);
+                p = SkipLengthPrefixedString(d, p);
+                p = SkipLengthPrefixedString(d, p);
                 // The header length is read as a little-endian Int32 immediately after the fourth
                 // skipped string; a non-positive value or one running past the end means the
                 // layout was not recognised.
@@ -736,13 +735,12 @@ namespace HS2_ZALNEZOSlotCommandServer
         {
             try
             {
-                int start = IndexOfBytes(d, ClothesPatBytes, 0);
-                if (start < 0) return null;
-                int p = start;
-                p = SkipRls(d, p);
-                p = SkipRls(d, p);
+                int p = IndexOfBytes(d, ClothesPatBytes, 0);
+                if (p < 0) return null;
+                p = SkipLengthPrefixedString(d, p);
+                p = SkipLengthPrefixedString(d, p);
                 p += 4;
-                p = SkipRls(d, p);
+                p = SkipLengthPrefixedString(d, p);
                 int hit = IndexOfBytes(d, KkexTailPat, p);
                 while (hit >= 0)
                 {
@@ -854,7 +852,7 @@ namespace HS2_ZALNEZOSlotCommandServer
             return -1;
         }
 
-        private static int SkipRls(byte[] d, int p)
+        private static int SkipLengthPrefixedString(byte[] d, int p)
         {
             int len = 0;
             int shift = 0;
