@@ -530,7 +530,7 @@ namespace HS2_ZALNEZOSlotCommandServer
                         if (qp.ContainsKey("rot")) { c.rotation = qf("rot", c.rotation); touched = true; }
                         if (qp.ContainsKey("layout"))
                         {
-                            LayoutParser lv = new LayoutParser { Parts = qp["layout"].Split(',') };
+                            LayoutArgs lv = new LayoutArgs { Parts = qp["layout"].Split(',') };
                             if (lv.Parts.Length >= 4) { Vector4 lo = c.layout; lo.x = ParseLayoutFloat(0, ref lv); lo.y = ParseLayoutFloat(1, ref lv); lo.z = ParseLayoutFloat(2, ref lv); lo.w = ParseLayoutFloat(3, ref lv); c.layout = lo; touched = true; }
                         }
                         bool brk = qp.ContainsKey("break");

@@ -148,7 +148,7 @@ namespace HS2_ZALNEZOSlotCommandServer
         /// <summary>
         /// Unparsable text becomes 0. The index is used on Parts as given, without a range check.
         /// </summary>
-        private static float ParseLayoutFloat(int x, ref LayoutParser a) { float vb; return float.TryParse(a.Parts[x], NumberStyles.Float, CultureInfo.InvariantCulture, out vb) ? vb : 0f; }
+        private static float ParseLayoutFloat(int x, ref LayoutArgs a) { float vb; return float.TryParse(a.Parts[x], NumberStyles.Float, CultureInfo.InvariantCulture, out vb) ? vb : 0f; }
 
         public sealed class AnimShotRequest
         {
@@ -419,7 +419,7 @@ namespace HS2_ZALNEZOSlotCommandServer
             public string[] Items;
         }
 
-        struct LayoutParser
+        struct LayoutArgs
         {
             public string[] Parts;
         }
